@@ -2297,6 +2297,25 @@ namespace Resto.Front.Api.RalvoRio
         }
 
         private DateTime order_changed_time = DateTime.MaxValue;
+        Timer order_changed_timer;
+
+        public void OnNext(EntityChangedEventArgs<IOrder> ev)
+        {
+            if (ev.Entity.Status == OrderStatus.Closed)
+            {
+                _logger.InfoOrder("Order closed", ev.Entity, nameof(OnNext));
+                SendCheque(ev.Entity);
+                return;
+            }
+
+            // A change of an open order with a guest is recomputed by order_changed once the order
+            // has been quiet for a second.
+            if (ev.Entity.Status == OrderStatus.New && Storage.GetData(ev.Entity.Id)?.response != null)
+            {
+                order_changed_time = DateTime.Now;
+                order_changed_timer ??= new Timer(new TimerCallback(order_changed), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            }
+        }
 
         public void OnNext(EntityChangedEventArgs<IDeliveryOrder> ev)
         {

@@ -102,7 +102,7 @@ namespace Resto.Front.Api.RalvoRio
             HandleInput(()  =>
             {
                 Actions = Actions.Change;
-                var window = new RegisterWindow(payInfo, api.BuyerGroups(), user, vm);
+                var window = new RegisterWindow(payInfo, api.BuyerGroups(), user, vm, false);
                 window.ShowDialog();
                 if (window.Actions == Actions.Save)
                 {
@@ -254,7 +254,7 @@ namespace Resto.Front.Api.RalvoRio
         Accrue,
         Clear,
         Save,
-        Change
-
+        Change,
+        Close
     }
 }

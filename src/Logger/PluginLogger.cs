@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Resto.Front.Api.RalvoRio.Extensions;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Kitchen;
-using Resto.Front.Api.Data.Orders.Payments;
 
 namespace Resto.Front.Api.RalvoRio.Logger
 {
