@@ -27,10 +27,10 @@ namespace Resto.Front.Api.RalvoRio
         private const string paymentSystemName = "DrabeTor Discount";
 
         /// <summary>
-        /// Ids are read when the processor is constructed. If Main or DiscountType is still null,
-        /// Guid.Empty is stored in its place.
+        /// Ids are read on each use: the processors are created before both payment types can be
+        /// found. If Main or DiscountType is still null, Guid.Empty stands in its place.
         /// </summary>
-        private List<Guid> paymentsGuid = new List<Guid>()
+        private List<Guid> paymentsGuid => new List<Guid>()
         {
             RalvoRio.Main?.Id ?? Guid.Empty,
             RalvoRio.DiscountType?.Id ?? Guid.Empty,
