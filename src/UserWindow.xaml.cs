@@ -173,7 +173,7 @@ namespace Resto.Front.Api.RalvoRio
                         {
                             PluginContext.Log.Info($"PrepareWriteOffRequest");
 
-                            WriteOffRequestRequest data = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), this.payInfo, null, null, promocode);
+                            WriteOffRequestRequest data = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), this.payInfo, null, null, null, promocode);
                             data.promocode = promocode;
                             this.Promocode = promocode;
                             this.response = api.send(data, true) as WriteOffRequestResponse;

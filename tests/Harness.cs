@@ -66,7 +66,17 @@ public abstract class Harness : IDisposable
         Plugin = (Resto.Front.Api.RalvoRio.RalvoRio)FormatterServices.GetUninitializedObject(typeof(Resto.Front.Api.RalvoRio.RalvoRio));
     }
 
-    public void Dispose() => Service.Dispose();
+    public void Dispose()
+    {
+        Service.Dispose();
+        try
+        {
+            Directory.Delete(Host.DataDirectory, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
 
     /// <summary>Calls a handler of the plug-in by name, as the host calls what was registered.</summary>
     protected object Call(string name, params object[] args)
