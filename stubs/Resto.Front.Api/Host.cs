@@ -152,8 +152,8 @@ namespace Resto.Front.Api.Stub
         public IReadOnlyList<IOrderRootItem> Items => ItemList;
         public IReadOnlyList<IOrderGuestItem> Guests => GuestList;
         public IReadOnlyList<ITable> Tables => TableList;
-        public IReadOnlyList<IPaymentItem> Payments => PaymentList;
-        public IReadOnlyList<IDiscountItem> AppliedDiscounts => Discounts;
+        public IReadOnlyList<IPaymentItem> Payments => PaymentList.ToList();
+        public IReadOnlyList<IDiscountItem> AppliedDiscounts => Discounts.ToList();
         public IReadOnlyList<IDiscountItem> PaymentDiscounts { get; } = new List<IDiscountItem>();
 
         public decimal FullSum => Live<IOrderProductItem>().Sum(p => p.Price * p.Amount + p.AssignedModifiers.Sum(m => m.Price * m.Amount))
