@@ -57,7 +57,7 @@ public abstract class Harness : IDisposable
                 new Buyer { phone = Boris, card_number = "1002", name = "Boris", group_id = "2", balance = 1000, write_off_confirmation_required = true },
             }
         });
-        Settings.Default.ApiPath = $"127.0.0.1:{Service.Port}/api";
+        Settings.Default.ApiPath = $"localhost:{Service.Port}/api";
         Resto.Front.Api.RalvoRio.RalvoRio.screen = null;
         Resto.Front.Api.RalvoRio.RalvoRio.Storage = new ListStorage<StorageItem>("data.json");
         Resto.Front.Api.RalvoRio.RalvoRio.API = new Api { Token = Settings.Default.Token };

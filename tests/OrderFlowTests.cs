@@ -54,7 +54,7 @@ public class OrderFlowTests : Harness
         Assert.Equal(false, Data(order.Id).processed);
         Assert.Equal(1, Data(order.Id).tries);
 
-        Settings.Default.ApiPath = $"127.0.0.1:{port}/api";
+        Settings.Default.ApiPath = $"localhost:{port}/api";
         Call("callback", (object)null);
         Assert.True(Data(order.Id).processed);
         Assert.Equal(317.5m, Balance(Anna));

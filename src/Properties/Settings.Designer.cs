@@ -327,7 +327,7 @@ namespace Resto.Front.Api.RalvoRio.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute(@"http://localhost:4568")]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"http://127.0.0.1:4568")]
         public string s3_url
         {
             get => ((string)(this["s3_url"]));

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Services
 {
-    /// <summary>Serves POST requests with a JSON body under http://127.0.0.1:{port}{root}.</summary>
+    /// <summary>Serves POST requests with a JSON body under http://127.0.0.1:{port}{root} and http://localhost:{port}{root}.</summary>
     public abstract class JsonServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
@@ -18,6 +18,7 @@ namespace Services
         {
             Port = port;
             listener.Prefixes.Add($"http://127.0.0.1:{port}{root}");
+            listener.Prefixes.Add($"http://localhost:{port}{root}");
             listener.Start();
             new Thread(Loop) { IsBackground = true }.Start();
         }

@@ -1,6 +1,6 @@
 // Runs the stand-ins by hand, and the start example:
-//   Services.exe loyalty PORT [seed.json]   the loyalty service on http://127.0.0.1:PORT/api/
-//   Services.exe display PORT               the customer display on http://127.0.0.1:PORT/api/UserPoint/
+//   Services.exe loyalty PORT [seed.json]   the loyalty service on http://localhost:PORT/api/
+//   Services.exe display PORT               the customer display on http://localhost:PORT/api/UserPoint/
 //   Services.exe start                      the host's part: fill PluginContext with the in-memory
 //                                           host and create the plug-in, then dispose it
 using System;
@@ -33,7 +33,7 @@ namespace Services
 
         private static int Serve(JsonServer server, string name)
         {
-            Console.WriteLine($"{name} on 127.0.0.1:{server.Port}");
+            Console.WriteLine($"{name} on localhost:{server.Port}");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
