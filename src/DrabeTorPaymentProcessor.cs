@@ -525,30 +525,8 @@ namespace Resto.Front.Api.RalvoRio
                         {
                             try
                             {
-                                // In the service's receipt text, a <QRCODE ...> tag becomes a
-                                // qrcode element placed before the rest of its line, and the tag
-                                // is removed from the text. Example: "Bonus 50 <QRCODE abc>" gives
-                                // qrcode "abc" and then left "Bonus 50". Only the first tag on
-                                // each line is matched.
-                                Regex qregex = new Regex("<QRCODE (.*?)>");
-                                ReceiptSlip printReceiptSlip = new ReceiptSlip() { Doc = new XElement("doc") };
-                                // Splitting on both '\r' and '\n' yields empty entries for CRLF
-                                // text, and the whitespace check below drops them.
-                                foreach (var item in response.print_on_check.Split( new char[] { '\r', '\n' }))
-                                {
-                                    var s = item;
-                                    var match = qregex.Match(s);
-                                    if (match.Success)
-                                    {
-                                        string qrstring = match.Groups[1].Value;
-                                        printReceiptSlip.Doc.Add(new XElement("qrcode", qrstring));
-                                        s = s.Replace(match.Groups[0].Value, "");
-                                    }
-                                    if (!string.IsNullOrWhiteSpace(s))
-                                    {
-                                        printReceiptSlip.Doc.Add(new XElement("left", s));
-                                    }
-                                }
+                                // Split on both '\r' and '\n', as the service sends it, without <BREAK> handling.
+                                ReceiptSlip printReceiptSlip = new ReceiptSlip() { Doc = Helper.GetDoc(response.print_on_check.Split( new char[] { '\r', '\n' })) };
                                 printer.Print(printReceiptSlip);
                             }
                             catch (Exception)

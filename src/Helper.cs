@@ -246,14 +246,21 @@ public static class Helper
     }
 
     /// <summary>
-    /// The service's cheque text as a printable doc: one left line per non-blank line, &lt;BREAK&gt;
-    /// breaks a line, and a &lt;QRCODE ...&gt; tag becomes a qrcode before the rest of its line.
+    /// The service's cheque text as a printable doc, where &lt;BREAK&gt; breaks a line.
     /// </summary>
-    public static XElement GetDoc(string text)
+    public static XElement GetDoc(string text) => GetDoc((text ?? "").Replace("<BREAK>", "\n").Split('\r', '\n'));
+
+    /// <summary>
+    /// One left line per non-blank line (CRLF text gives empty entries, dropped here). A
+    /// &lt;QRCODE ...&gt; tag becomes a qrcode before the rest of its line, and the tag is removed:
+    /// "Bonus 50 &lt;QRCODE abc&gt;" gives qrcode "abc", then left "Bonus 50". Only the first tag
+    /// of a line is matched.
+    /// </summary>
+    public static XElement GetDoc(IEnumerable<string> lines)
     {
         var doc = new XElement("doc");
         var qregex = new Regex("<QRCODE (.*?)>");
-        foreach (var line in (text ?? "").Replace("<BREAK>", "\n").Split('\r', '\n'))
+        foreach (var line in lines)
         {
             var s = line;
             var match = qregex.Match(s);
