@@ -49,6 +49,7 @@ public static class Helper
                     TabTitlePhone = Ui.EnterPhoneNumber
                 })
                 : viewManager.ShowInputDialog(Ui.ReadCardNumber, InputDialogTypes.Card);
+            _logger.InfoOrder("ResultData is " + Newtonsoft.Json.JsonConvert.SerializeObject(result), orderId, nameof(GetCardExec));
             identifier = (result as CardInputDialogResult)?.Track2 ??
                          (result as BarcodeInputDialogResult)?.Barcode ??
                          (result as PhoneInputDialogResult)?.PhoneNumber ??

@@ -1484,30 +1484,6 @@ namespace Resto.Front.Api.RalvoRio
                     {
                         identifier = data.identifier ?? data.response?.card_number ?? data.response?.phone;
                     }
-                    if (String.IsNullOrEmpty(identifier))
-                    {
-                        object inputDialogResult =
-                            Properties.Settings.Default.manual_input_identificator ? ctx.viewManager.ShowExtendedInputDialog(
-                                         Properties.Ui.DrabeTor,
-                                         Properties.Ui.EnterPhoneOrSwipeCard,
-                                         new ExtendedInputDialogSettings
-                                         {
-                                             EnablePhone = true,
-                                             EnableCardSlider = true,
-                                             EnableBarcode = true,
-                                             TabTitleBarcode = Properties.Ui.EnterCardOrCode,
-                                             TabTitlePhone = Properties.Ui.EnterPhoneNumber
-                                         }) :
-                         ctx.viewManager.ShowInputDialog(
-                                        Properties.Ui.ReadCardNumber,
-                                        InputDialogTypes.Card);
-                        _logger.InfoOrder("ResultData is " + Newtonsoft.Json.JsonConvert.SerializeObject(inputDialogResult), ctx.order, nameof(ButtonClick));
-                        identifier =
-                        (inputDialogResult as CardInputDialogResult)?.Track2 ??
-                        (inputDialogResult as BarcodeInputDialogResult)?.Barcode ??
-                        (inputDialogResult as PhoneInputDialogResult)?.PhoneNumber ??
-                                (inputDialogResult as StringInputDialogResult)?.Result;
-                    }
                     BuyerInfoResponse info = null;
                     try
                     {
@@ -1516,11 +1492,9 @@ namespace Resto.Front.Api.RalvoRio
 
 
 
-                            if (!string.IsNullOrEmpty(identifier))
-                            {
-                                info = Helper.GetCardExec(ctx.viewManager, ctx.order?.Id, null,
-                                    ctx.order?.Waiter?.Name ?? ctx.order?.Cashier?.Name ?? "-", ref identifier, true);
-                            }
+                            // An empty identifier is asked for there.
+                            info = Helper.GetCardExec(ctx.viewManager, ctx.order?.Id, null,
+                                ctx.order?.Waiter?.Name ?? ctx.order?.Cashier?.Name ?? "-", ref identifier, true);
 
                             if (!Properties.Settings.Default.loyalty_without_client && info == null)
                             {
