@@ -3,11 +3,15 @@ namespace Resto.Front.Api.RalvoRio
     public static class CardUtils
     {
         /// <summary>
-        /// Returns the input unchanged, so logged values appear in full.
+        /// Masks all but the last four characters, so logged values do not appear in full.
         /// </summary>
         internal static string MaskCardTrack(string phone)
         {
-            return phone;
+            if (phone == null || phone.Length <= 4)
+            {
+                return phone;
+            }
+            return new string('*', phone.Length - 4) + phone.Substring(phone.Length - 4);
         }
     }
 }

@@ -15,6 +15,7 @@ namespace Resto.Front.Api.RalvoRio
     public class ListStorage<T> where T : IStorageItem
     {
         Storage<List<T>> storage;
+        object lock_obj = new object();
         public ListStorage(string filename)
         {
             storage = new Storage<List<T>>(filename);
@@ -24,32 +25,36 @@ namespace Resto.Front.Api.RalvoRio
             if (item == null)
                 return;
 
-            // The list is changed without a lock, so calls from different threads can race.
-            storage.GetData().Add(item);
+            // The list is changed under a lock, as every read of it is.
+            lock (lock_obj)
+                storage.GetData().Add(item);
             if (sync)
                 Save(item.orderId);
         }
         public void RemoveData(Guid OrderId)
         {
-            storage.GetData().RemoveAll(a => a != null && a.orderId == OrderId);
+            lock (lock_obj)
+                storage.GetData().RemoveAll(a => a != null && a.orderId == OrderId);
             Save();
         }
 
         internal T GetData(Guid OrderId)
         {
             // The latest entry for an order wins when earlier ones were never removed.
-            return storage.GetData().LastOrDefault(a => a != null && a.orderId == OrderId);
+            lock (lock_obj)
+                return storage.GetData().LastOrDefault(a => a != null && a.orderId == OrderId);
         }
         internal List<T> GetAllData()
         {
             // Returns a copy, so callers cannot change the stored list through it.
-            return storage.GetData().ToList();
+            lock (lock_obj)
+                return storage.GetData().ToList();
         }
 
         public void Sync(Guid orderId)
         {
             // Runs in the background; the caller gets no result and failures on other terminals
-            // are ignored.
+            // are only logged.
             Task.Run(() =>
             {
                 var terminals = PluginContext.Operations.GetTerminals();
@@ -66,8 +71,9 @@ namespace Resto.Front.Api.RalvoRio
                         // "Sync" operation.
                         PluginContext.Operations.CallExternalOperation<string, string>(21023018, "Resto.Front.Api.RalvoRio", "Sync", JsonConvert.SerializeObject(value), item);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        PluginContext.Log.Error(e.ToString());
                     }
                 }
             });
@@ -79,7 +85,7 @@ namespace Resto.Front.Api.RalvoRio
             {
                 // Serializes a snapshot of the list so it is not enumerated while it is being
                 // written.
-                var data = storage.GetData().ToList();
+                var data = GetAllData();
                 storage.Save(JsonConvert.SerializeObject(data));
             }
             catch (Exception e)
@@ -95,7 +101,8 @@ namespace Resto.Front.Api.RalvoRio
 
         internal void RemoveAllata()
         {
-            storage.RemoveAllData();
+            lock (lock_obj)
+                storage.RemoveAllData();
         }
     }
 }

@@ -15,6 +15,7 @@ public class ListStorage<T> where T : IStorageItem
     private static readonly PluginLogger _logger = new PluginLogger($"ListStorage<{typeof(T).Name}>");
 
     private Storage<List<T>> storage;
+    private readonly object lock_obj = new object();
 
     public ListStorage(string filename)
     {
@@ -30,7 +31,8 @@ public class ListStorage<T> where T : IStorageItem
 
         // Earlier entries for the same order are kept. GetData returns the last match, so the
         // newest entry wins.
-        storage.GetData().Add(item);
+        lock (lock_obj)
+            storage.GetData().Add(item);
         // With sync false the item is neither written nor sent to other terminals.
         if (sync)
             Save(item.orderId);
@@ -38,14 +40,16 @@ public class ListStorage<T> where T : IStorageItem
 
     public void RemoveData(Guid OrderId)
     {
-        storage.GetData().RemoveAll(a => { return a != null && a.orderId == OrderId; });
+        lock (lock_obj)
+            storage.GetData().RemoveAll(a => { return a != null && a.orderId == OrderId; });
         // Save is called without an orderId, so the removal is written locally but not synced.
         Save();
     }
 
     internal T GetData(Guid OrderId)
     {
-        return storage.GetData().LastOrDefault(a => { return a != null && a.orderId == OrderId; });
+        lock (lock_obj)
+            return storage.GetData().LastOrDefault(a => { return a != null && a.orderId == OrderId; });
     }
 
     /// <summary>
@@ -53,7 +57,8 @@ public class ListStorage<T> where T : IStorageItem
     /// </summary>
     internal List<T> GetAllData()
     {
-        return storage.GetData().ToList();
+        lock (lock_obj)
+            return storage.GetData().ToList();
     }
 
     /// <summary>
@@ -76,7 +81,7 @@ public class ListStorage<T> where T : IStorageItem
             // If the host terminal is null, no terminal is excluded.
             foreach (var terminal in terminalList.Where(a => a.Id != PluginContext.Operations.GetHostTerminal()?.Id))
             {
-                // Failures are swallowed per terminal, so an offline terminal does not stop the
+                // Failures are logged per terminal, so an offline terminal does not stop the
                 // rest.
                 try
                 {
@@ -89,8 +94,9 @@ public class ListStorage<T> where T : IStorageItem
                         null,
                         null);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Error("Error syncing with terminal " + terminal.Name, ex);
                 }
             }
         });
@@ -101,7 +107,7 @@ public class ListStorage<T> where T : IStorageItem
         try
         {
             // The snapshot is serialized here and written as text through Storage.
-            var data = storage.GetData().ToList();
+            var data = GetAllData();
             storage.Save(JsonConvert.SerializeObject(data));
         }
         catch (Exception ex)
@@ -118,6 +124,7 @@ public class ListStorage<T> where T : IStorageItem
 
     internal void RemoveAllData()
     {
-        storage.RemoveAllData();
+        lock (lock_obj)
+            storage.RemoveAllData();
     }
 }

@@ -86,11 +86,12 @@ namespace Resto.Front.Api.RalvoRio
 
                 // WebClient calls block the calling thread until the display service replies or
                 // the request fails.
-                new System.Net.WebClient
+                using (var client = new System.Net.WebClient
                 {
                     Encoding = System.Text.Encoding.UTF8,
                     Headers = { { "Content-Type", "application/json" } },
-                }.UploadString(Resto.Front.Api.RalvoRio.Properties.Settings.Default.display_url + "/api/UserPoint/show", data);
+                })
+                    client.UploadString(Resto.Front.Api.RalvoRio.Properties.Settings.Default.display_url + "/api/UserPoint/show", data);
             }
             catch (Exception e)
             {
@@ -108,10 +109,11 @@ namespace Resto.Front.Api.RalvoRio
                     }
                 });
                 PluginContext.Log.Info(data);
-                new System.Net.WebClient
+                using (var client = new System.Net.WebClient
                 {
                     Headers = { { "Content-Type", "application/json" } },
-                }.UploadString(Resto.Front.Api.RalvoRio.Properties.Settings.Default.display_url + "/api/UserPoint/hide", data);
+                })
+                    client.UploadString(Resto.Front.Api.RalvoRio.Properties.Settings.Default.display_url + "/api/UserPoint/hide", data);
             }
             catch (Exception e)
             {

@@ -26,10 +26,10 @@ namespace Resto.Front.Api.RalvoRio
                 try
                 {
                     // A corrupt file is logged and replaced by a new T, and the constructor then
-                    // writes over it.
+                    // writes over it. A file that cannot be read throws, so it is not written over.
                     data = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
                 }
-                catch (Exception e)
+                catch (JsonException e)
                 {
                     PluginContext.Log.Error(e.ToString());
                 }

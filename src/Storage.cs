@@ -29,11 +29,12 @@ public class Storage<T> where T : class, new()
         {
             try
             {
-                // Content that is unreadable or deserializes to null falls back to a new instance,
-                // which the Save below writes over the file.
+                // Content that cannot be parsed or deserializes to null falls back to a new
+                // instance, which the Save below writes over the file. A file that cannot be read
+                // (locked, say) throws, so its records are not written over.
                 data = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
             }
-            catch (Exception ex)
+            catch (JsonException ex)
             {
                 _logger.Error("Error reading storage data", ex);
             }

@@ -26,6 +26,7 @@ public class ProcessorTests : Harness
 
         Assert.Equal("Anna", Data(order.Id).response.name);
         Assert.Equal(Waiter.Name, Plugin.API.CashierName);
+        Assert.Contains(Host.LogLines, l => l.Contains("Buyer ********0001,"));
     }
 
     [Fact]

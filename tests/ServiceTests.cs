@@ -119,6 +119,12 @@ public class ServiceTests : Harness
         Plugin.Storage.AddData(new StorageItem { orderId = orderId, write = 42, processed = false }, false);
         Plugin.Storage.Save(orderId, false);
 
+        // A file that cannot be read is not written over with an empty list.
+        using (new FileStream(Path.Combine(Host.DataDirectory, "data.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => new ListStorage<StorageItem>("data.json"));
+        }
+
         var reloaded = new ListStorage<StorageItem>("data.json");
         Assert.Equal(42m, reloaded.GetData(orderId).write);
         Assert.Equal(false, reloaded.GetData(orderId).processed);
