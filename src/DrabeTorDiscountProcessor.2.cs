@@ -90,20 +90,24 @@ namespace Resto.Front.Api.RalvoRio
             // orderId.Value throws when the host passes no order id.
             var order = PluginContext.Operations.GetOrderById(orderId.Value);
             var stored = RalvoRio.Storage.GetData(orderId.Value);
-            // The canceled flag makes a repeated return a no-op, so the cancel request is sent at
-            // most once per stored order.
+            // The canceled flag makes a repeated return a no-op once the service has confirmed
+            // the cancel; a failed or refused one is sent again by a later return.
             if (stored == null || stored.canceled)
             {
                 return;
             }
-            stored.canceled = true;
             PluginContext.Log.Info("On Order deleted " + order.Id.ToString());
             var api = new Api();
             api.Token = Properties.Settings.Default.Token;
+            api.Proxy = RalvoRio.API.Proxy;
             var cancel = new CancelPurchaseRequest();
             // The purchase is matched at the loyalty service by the order id as text.
             cancel.external_purchase_id = order.Id.ToString();
-            api.send(cancel, true);
+            if (api.send(cancel, true)?.success == true)
+            {
+                stored.canceled = true;
+                RalvoRio.Storage.Save(order.Id, true);
+            }
         }
 
         public void Dispose() { }

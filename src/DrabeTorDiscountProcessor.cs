@@ -100,13 +100,18 @@ namespace Resto.Front.Api.RalvoRio
             }
             Api api = new Api();
             api.Token = Settings.Default.Token;
+            api.Proxy = RalvoRio.API.Proxy;
             var cancelPurchase = new CancelPurchaseRequest();
             // The purchase at the bonus service is identified by the order id string.
             cancelPurchase.external_purchase_id = order.Id.ToString();
-            api.send(cancelPurchase, true);
-            // Set only after send returns without throwing, so a failed call leaves it false and a
-            // later return tries again.
-            storage.canceled = true;
+            var result = api.send(cancelPurchase, true);
+            // Set, and saved, only when the service confirms the cancel, so a failed or refused
+            // call leaves it false and a later return tries again.
+            if (result?.success == true)
+            {
+                storage.canceled = true;
+                RalvoRio.Storage.Save(order.Id);
+            }
         }
 
         public void Dispose()

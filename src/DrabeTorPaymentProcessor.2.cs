@@ -26,11 +26,15 @@ namespace Resto.Front.Api.RalvoRio
 
         /// <summary>
         /// Silent payment is allowed only when the stored buyer info does not require an
-        /// SMS-confirmed write-off. A missing flag counts as false.
+        /// SMS-confirmed write-off. A missing flag counts as false; a missing guest allows nothing.
         /// </summary>
         public bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context)
         {
             var data = RalvoRio.Storage.GetData(orderId.Value);
+            if (data == null || data.response == null)
+            {
+                return false;
+            }
             if (data.response.write_off_confirmation_required.GetValueOrDefault())
             {
                 return false;
@@ -288,6 +292,12 @@ namespace Resto.Front.Api.RalvoRio
                 Helper.SetType(paymentItem.Type, order.Id, 0, 0, 0, operations);
                 throw;
             }
+            catch (PaymentActionFailedException)
+            {
+                // A failure, such as the one Clear raises, reaches the caller the same way.
+                Helper.SetType(paymentItem.Type, order.Id, 0, 0, 0, operations);
+                throw;
+            }
             catch (Exception ex)
 			{
 				PluginContext.Log.Info(ex.ToString());
@@ -332,7 +342,13 @@ namespace Resto.Front.Api.RalvoRio
                     var discount = order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == RalvoRio.Discount?.Id);
                     StorageItem data = RalvoRio.Storage.GetData(order.Id);
                     var cheque = Helper.GetCheque(order, legal, discount);
-                    BuyerInfoResponse payInfo = data.response;
+                    BuyerInfoResponse payInfo = data?.response;
+                    // A stored item without a guest (loyalty_without_client) has no one to write
+                    // bonuses off from.
+                    if (payInfo == null)
+                    {
+                        throw new PaymentActionFailedException("Не найден клиент");
+                    }
                     Collection<PurchaseRequestItem> items = new BindingList<PurchaseRequestItem>();
                     foreach (var item in cheque)
                     {
@@ -485,22 +501,27 @@ namespace Resto.Front.Api.RalvoRio
             var order = PluginContext.Operations.GetOrderById(orderId.Value);
 
             StorageItem data = RalvoRio.Storage.GetData(orderId.Value);
-            // Orders without a stored item, or already cancelled, are skipped, so the cancel is
-            // sent at most once per item.
+            // Orders without a stored item, or already cancelled, are skipped, so a confirmed
+            // cancel is not sent again.
             if (data == null || data.canceled)
             {
                 return;
             }
-            // canceled is set before sending, so a failed send is not repeated by a later call.
-            data.canceled = true;
-
             PluginContext.Log.Info($"On Order deleted {order.Id}");
 			Api api = new Api();
-			// A separate Api instance is used here, holding the token from settings.
+			// A separate Api instance is used here, holding the token from settings and the
+			// shared Api's proxy.
 			api.Token = Properties.Settings.Default.Token;
+			api.Proxy = RalvoRio.API.Proxy;
             CancelPurchaseRequest request = new CancelPurchaseRequest();
             request.external_purchase_id = order.Id.ToString();
-            api.send(request, true);
+            // canceled is set, and saved, only when the service confirms the cancel, so a failed
+            // send is repeated by a later call.
+            if (api.send(request, true)?.success == true)
+            {
+                data.canceled = true;
+                RalvoRio.Storage.Save(order.Id, true);
+            }
         }
         public void ReturnPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
         {
@@ -511,14 +532,17 @@ namespace Resto.Front.Api.RalvoRio
             {
                 return;
             }
-            data.canceled = true;
-
             PluginContext.Log.Info($"On Order deleted {order.Id}");
 			Api api = new Api();
 			api.Token = Properties.Settings.Default.Token;
+			api.Proxy = RalvoRio.API.Proxy;
             CancelPurchaseRequest request = new CancelPurchaseRequest();
             request.external_purchase_id = order.Id.ToString();
-            api.send(request, true);
+            if (api.send(request, true)?.success == true)
+            {
+                data.canceled = true;
+                RalvoRio.Storage.Save(order.Id, true);
+            }
         }
 
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)

@@ -67,8 +67,13 @@ namespace Resto.Front.Api.RalvoRio
         {
             // A null write_off_confirmation_required counts as not required, because only true
             // fails the first test. With confirmation required, silent payment is allowed only in
-            // kiosk mode after the SMS was already verified for this order.
+            // kiosk mode after the SMS was already verified for this order. With no guest stored
+            // there is nothing to pay silently with.
             StorageItem data = RalvoRio.Storage.GetData((Guid)orderId);
+            if (data?.response == null)
+            {
+                return false;
+            }
             return data.response.write_off_confirmation_required != true || (Settings.Default.kiosk_mode && data.sms_verified);
         }
 
@@ -372,6 +377,12 @@ namespace Resto.Front.Api.RalvoRio
 
                 throw;
             }
+            catch (PaymentActionFailedException)
+            {
+                // A failure, such as the one Clear raises, reaches the front the same way.
+                Helper.SetType(paymentItem.Type, order.Id, 0, 0, 0, operations);
+                throw;
+            }
             catch (Exception ex)
             {
                 // Other errors are logged and not rethrown. The payment stays with a zero sum.
@@ -439,7 +450,13 @@ namespace Resto.Front.Api.RalvoRio
 
                     ChequeItem[] cheque = Helper.GetCheque(order, legalName, discount);
 
-                    BuyerInfoResponse payInfo = storageData.response;
+                    BuyerInfoResponse payInfo = storageData?.response;
+                    // With loyalty_without_client a missing guest may be stored; there is no one
+                    // to write bonuses off from.
+                    if (payInfo == null)
+                    {
+                        throw new PaymentActionFailedException(Properties.Ui.ClientNotFound);
+                    }
 
                     Collection<PurchaseRequestItem> items = new BindingList<PurchaseRequestItem>();
 
@@ -611,16 +628,21 @@ namespace Resto.Front.Api.RalvoRio
                 return;
             }
 
-            // This uses a new Api with the token from settings instead of the shared
-            // RalvoRio.API. The item is marked canceled after any send that does not
-            // throw.
+            // This uses a new Api with the token from settings and the shared RalvoRio.API's
+            // proxy. The item is marked canceled, and saved, only when the service confirms the
+            // cancel, so a refused or failed one is tried again by a later return.
             Api api = new Api();
             api.Token = Settings.Default.Token;
+            api.Proxy = RalvoRio.API.Proxy;
             CancelPurchaseRequest request = new CancelPurchaseRequest();
             request.external_purchase_id = order.Id.ToString();
-            api.send(request);
+            var result = api.send(request);
 
-            storageData.canceled = true;
+            if (result?.success == true)
+            {
+                storageData.canceled = true;
+                RalvoRio.Storage.Save(order.Id);
+            }
         }
 
         /// <summary>

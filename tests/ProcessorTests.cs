@@ -4,6 +4,7 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.RalvoRio;
+using Resto.Front.Api.RalvoRio.Models;
 using Resto.Front.Api.RalvoRio.Properties;
 using Resto.Front.Api.Stub;
 using Xunit;
@@ -81,12 +82,15 @@ public class ProcessorTests : Harness
     public void ReturnCancelsThePurchaseOnce()
     {
         var order = CheckedIn(Anna);
+        // Before the purchase the service refuses the cancel, which leaves the order to a later return.
+        Plugin.MainProcessor.EmergencyCancelPayment(100, order.Id, Main.Id, Guid.NewGuid(), Bar, Waiter, Printer, Host.ViewManager, null);
         Pay(100, order);
         Plugin.MainProcessor.ReturnPayment(100, order.Id, Main.Id, Guid.NewGuid(), Bar, Waiter, Printer, Host.ViewManager, null);
         Plugin.MainProcessor.EmergencyCancelPayment(100, order.Id, Main.Id, Guid.NewGuid(), Bar, Waiter, Printer, Host.ViewManager, null);
 
         Assert.Equal(300m, Balance(Anna));
-        Assert.Single(Sent("purchase-cancel"));
+        Assert.Equal(2, Sent("purchase-cancel").Count);
+        Assert.True(new ListStorage<StorageItem>("data.json").GetData(order.Id).canceled);
     }
 
     [Fact]
@@ -94,6 +98,7 @@ public class ProcessorTests : Harness
     {
         var anna = CheckedIn(Anna);
         var boris = CheckedIn(Boris);
+        Assert.False(Plugin.MainProcessor.CanPaySilently(10, NewOrder(10).Id, Main.Id, null));
         Assert.True(Plugin.MainProcessor.CanPaySilently(10, anna.Id, Main.Id, null));
         Assert.False(Plugin.MainProcessor.CanPaySilently(10, boris.Id, Main.Id, null));
 
@@ -113,12 +118,13 @@ public class ProcessorTests : Harness
     public void DiscountPaymentReturnCancelsThePurchaseOnce()
     {
         var order = CheckedIn(Anna);
+        Plugin.DiscountProcessor.ReturnPaymentSilently(0, order.Id, DiscountPayment.Id, Guid.NewGuid(), Bar, Waiter, Printer, null);
         Pay(100, order);
         Plugin.DiscountProcessor.ReturnPaymentSilently(0, order.Id, DiscountPayment.Id, Guid.NewGuid(), Bar, Waiter, Printer, null);
         Plugin.DiscountProcessor.EmergencyCancelPaymentSilently(0, order.Id, DiscountPayment.Id, Guid.NewGuid(), Bar, Waiter, Printer, null);
 
         Assert.Equal(300m, Balance(Anna));
-        Assert.Single(Sent("purchase-cancel"));
+        Assert.Equal(2, Sent("purchase-cancel").Count);
     }
 
     [Fact]
