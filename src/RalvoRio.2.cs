@@ -51,6 +51,9 @@ namespace Resto.Front.Api.RalvoRio
         private Regex menu_time_regex;
         public void Dispose()
         {
+            timer1?.Dispose();
+            timer2?.Dispose();
+            server?.Dispose();
             ShutdownUiDispatcher();
             while (subscriptions.Count > 0)
             {
@@ -221,7 +224,7 @@ namespace Resto.Front.Api.RalvoRio
         private static void SendFile(AmazonS3Config configsS3, string path1)
         {
             PluginContext.Log.Info($"Send file {path1}");
-            AmazonS3Client client = new AmazonS3Client(Properties.Settings.Default.key_name, Properties.Settings.Default.key_value, configsS3);
+            using AmazonS3Client client = new AmazonS3Client(Properties.Settings.Default.key_name, Properties.Settings.Default.key_value, configsS3);
             try
             {
                 String bucketName = Properties.Settings.Default.bucket_name;
@@ -389,6 +392,14 @@ namespace Resto.Front.Api.RalvoRio
             if (data.response.write_off_confirmation_required == true)
             {
                 PluginContext.Log.Info("Check sms");
+                if (request.sum > data.write_off.write_off_available)
+                {
+                    return Newtonsoft.Json.JsonConvert.SerializeObject(new
+                    {
+                        error = true,
+                        error_message = "Максимальное количество бонусов к оплате: " + data.write_off.write_off_available
+                    });
+                }
                 if (!API.VerifyConfirmationCode(data.response.phone, request.sms_code))
                 {
                     return Newtonsoft.Json.JsonConvert.SerializeObject(new
@@ -793,16 +804,16 @@ namespace Resto.Front.Api.RalvoRio
         {
             var data = Storage.GetAllData().Where(a => a.processed == false).ToList();
             PluginContext.Log.Info("Not processed: " + data.Count);
-            try
+            foreach (var d in data.ToList())
             {
-                foreach (var d in data.ToList())
+                try
                 {
                     OnCashRegisterChequePrinted(d.orderId);
                 }
-            }
-            catch (Exception e)
-            {
-                PluginContext.Log.Error(e.ToString());
+                catch (Exception e)
+                {
+                    PluginContext.Log.Error(e.ToString());
+                }
             }
         }
 
@@ -813,6 +824,12 @@ namespace Resto.Front.Api.RalvoRio
             try
             {
                 PluginContext.Log.Info("Request: " + request.HttpMethod + " " + request.RawUrl);
+                // Only the waiter app on this machine may call; others are refused.
+                if (!request.IsLocal)
+                {
+                    SendAnswer(response, 403, null);
+                    return;
+                }
                 if (request.HttpMethod == "POST" || request.HttpMethod == "GET" || request.HttpMethod == "DELETE")
                 {
                     using (var reader = new StreamReader(request.InputStream))
@@ -853,6 +870,7 @@ namespace Resto.Front.Api.RalvoRio
                                             {
                                                 error = "Гость не найден"
                                             });
+                                            return;
                                         }
 
                                         if (info == null)
@@ -909,7 +927,8 @@ namespace Resto.Front.Api.RalvoRio
                                     {
                                         var data = Storage.GetData(Guid.Parse(orderId));
                                         Storage.RemoveData(Guid.Parse(orderId));
-                                        PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(orderId)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                        if (data != null)
+                                            PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(orderId)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
                                         SendAnswer(response, 204, null);
                                         ToogleUserPoints(null);
                                     }
@@ -1024,15 +1043,20 @@ namespace Resto.Front.Api.RalvoRio
             }
             if (data == null || data.canceled)
                 return;
-            data.canceled = true;
+            // An unsent purchase is flagged at once, so it is never sent; a sent one once the
+            // service confirms its cancel.
+            data.canceled = data.processed == false;
             var order = ctx.Item1;
 
             PluginContext.Log.Info("On Order deleted " + order.Id);
             Api api = new Api();
             api.Token = Properties.Settings.Default.Token;
+            api.Proxy = API.Proxy;
             CancelPurchaseRequest cancelRequest = new CancelPurchaseRequest();
             cancelRequest.external_purchase_id = (order.Id).ToString();
-            api.send(cancelRequest, true);
+            if (api.send(cancelRequest, true)?.success == true)
+                data.canceled = true;
+            Storage.Save(order.Id, true);
         }
 
         public void ShowInfo(ValueTuple<IViewManager, IReceiptPrinter> ctx)
@@ -1713,6 +1737,7 @@ namespace Resto.Front.Api.RalvoRio
                 if (data == null || data.response == null || data.response.name == null)
                 {
                     ScreenHelper.Hide();
+                    return;
                 }
                 var guid = data.orderId;
 
@@ -1763,11 +1788,17 @@ namespace Resto.Front.Api.RalvoRio
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
+        // Set when the plug-in started the dispatcher itself; the host's own one is left running.
+        private static bool ownsUiDispatcher;
+
         private static void ShutdownUiDispatcher()
         {
+            if (!ownsUiDispatcher)
+                return;
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }

@@ -70,6 +70,11 @@ namespace Resto.Front.Api.RalvoRio
         public static Api API { get; set; }
         public void Dispose()
         {
+            timer?.Dispose();
+            timer1?.Dispose();
+            timer2?.Dispose();
+            order_changed_timer?.Dispose();
+            server?.Dispose();
             ShutdownUiDispatcher();
 
             while (subscriptions.Count > 0)
@@ -212,7 +217,7 @@ namespace Resto.Front.Api.RalvoRio
 
 
                 string data_delivery = @"M501.651 290.245V393.565L892.661 166.742C895.224 165.236 897.636 164.332 900.047 163.429C928.386 151.53 950.393 166.441 950.393 200.178C950.393 236.777 924.467 283.618 892.511 301.842L501.5 526.406V632.588L892.511 405.765C895.073 404.259 897.485 403.355 899.897 402.301C928.235 390.402 950.243 405.313 950.243 439.05C950.243 475.649 924.316 522.49 892.36 540.714L501.35 765.278V869.051L1003 579.572V0.766602L501.35 289.793V290.245H501.651Z M445.254 396.464C445.104 394.507 444.803 392.55 444.652 390.594C444.2 385.477 443.448 380.36 442.695 375.242C442.394 373.436 442.093 371.63 441.791 369.824C439.382 355.827 435.92 341.981 431.553 328.586C431.252 327.683 430.951 326.78 430.65 326.028C428.542 319.706 426.283 313.536 423.874 307.516C423.573 306.914 423.423 306.161 423.122 305.559C414.69 284.79 404.151 265.525 392.256 248.518C375.694 225.039 356.422 206.226 335.795 194.939L0.791016 1.8418V104.787L247.263 247.314L310.651 283.886C342.57 302.097 368.467 348.904 368.467 385.477C368.467 419.19 346.485 434.09 318.179 422.2L0.941583 238.886V343.637L335.945 536.733C343.624 540.797 351.002 543.807 358.229 545.463C369.069 548.021 379.308 548.021 388.643 545.613C423.122 536.884 446.459 478.187 446.459 416.631C446.459 409.858 446.158 403.236 445.556 396.313";
-                PluginContext.Operations.AddButtonToDeliveryOrderEditScreen("DrabeTor", true, true, ButtonClick, data_delivery);
+                subscriptions.Push(PluginContext.Operations.AddButtonToDeliveryOrderEditScreen("DrabeTor", true, true, ButtonClick, data_delivery));
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu(Resto.Front.Api.RalvoRio.Properties.Ui.ClientInfo, ShowInfo));
 
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltySettings", LoyaltySettting));
@@ -310,7 +315,7 @@ namespace Resto.Front.Api.RalvoRio
                 try
                 {
                         var premium_payment_item = ctx.Item2.Payments.FirstOrDefault(x => x.Type.Id == Main.Id);
-                        var discount_payment_item = ctx.Item2.Payments.FirstOrDefault(x => x.Type.Id == DiscountType.Id);
+                        var discount_payment_item = ctx.Item2.Payments.FirstOrDefault(x => x.Type.Id == DiscountType?.Id);
                         ctx.Item3.DeletePaymentItem(premium_payment_item, ctx.Item1, PluginContext.Operations.AuthenticateByPin(Pin));
                         if (discount_payment_item != null)
                         {
@@ -412,7 +417,7 @@ namespace Resto.Front.Api.RalvoRio
         static void SendFile(AmazonS3Config configsS3, string path1)
         {
             _logger.Info($"Send file {path1}", nameof(SendFile));
-            var s3 = new AmazonS3Client(Settings.Default.key_name, Settings.Default.key_value, configsS3);
+            using var s3 = new AmazonS3Client(Settings.Default.key_name, Settings.Default.key_value, configsS3);
             try
             {
                 string bucket_name = Properties.Settings.Default.bucket_name;
@@ -597,6 +602,10 @@ namespace Resto.Front.Api.RalvoRio
             if (data.response.write_off_confirmation_required ?? false)
             {
                 _logger.InfoOrder($"Check sms", order, nameof(Payment));
+                if (request.sum > data.write_off.write_off_available)
+                {
+                    return JsonConvert.SerializeObject(new { error = true, error_message = string.Format(Properties.Ui.MaxBonusesToPay, data.write_off.write_off_available) });
+                }
 
                 data.sms_verified = false;
                 if (API.VerifyConfirmationCode(data.response.phone, request.sms_code))
@@ -1061,16 +1070,16 @@ namespace Resto.Front.Api.RalvoRio
         {
             var data = Storage.GetAllData().Where(a => a.processed == false).ToList();
             _logger.Info("Not processed: " + data.Count, nameof(callback));
-            try
+            foreach (var order in data)
             {
-                foreach (var order in data)
+                try
                 {
                     OnCashRegisterChequePrinted(order.orderId);
                 }
-            }
-            catch (Exception e)
-            {
-                _logger.Error("Error sending cheque", e, nameof(callback));
+                catch (Exception e)
+                {
+                    _logger.Error("Error sending cheque", e, nameof(callback));
+                }
             }
         }
 
@@ -1082,7 +1091,13 @@ namespace Resto.Front.Api.RalvoRio
             try
             {
                 _logger.Info("Request: " + request.HttpMethod + " " + request.RawUrl, nameof(Server_ProcessRequest));
-
+                // The server listens on localhost for the waiter app on this machine; callers from
+                // elsewhere are refused.
+                if (!request.IsLocal)
+                {
+                    SendAnswer(response, 403, null);
+                    return;
+                }
 
                 if (request.HttpMethod == "POST" || request.HttpMethod == "GET" || request.HttpMethod == "DELETE")
                 {
@@ -1119,6 +1134,7 @@ namespace Resto.Front.Api.RalvoRio
                                         {
                                             _logger.ErrorOrder("Error getting buyer info", Guid.Parse(id), e, nameof(Server_ProcessRequest));
                                             SendAnswer(response, 200, new { WaiterMessage = Resto.Front.Api.RalvoRio.Properties.Ui.GuestNotFound });
+                                            return;
                                     }
                                     if (card == null)
                                     {
@@ -1176,7 +1192,10 @@ namespace Resto.Front.Api.RalvoRio
                                     {
                                         var data = Storage.GetData(Guid.Parse(id));
                                     Storage.RemoveData(Guid.Parse(id));
-                                        PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(id)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Pin));
+                                        if (data != null)
+                                        {
+                                            PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(id)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Pin));
+                                        }
                                     SendAnswer(response, 204, null);
                                         ToogleUserPoints(null);
                                 }
@@ -1372,7 +1391,9 @@ namespace Resto.Front.Api.RalvoRio
                 return;
             }
 
-            data.canceled = true;
+            // A purchase that never reached the service is flagged at once, so the offline resend
+            // does not send it; a registered one is flagged once the service confirms its cancel.
+            data.canceled = data.processed == false;
 
 
 
@@ -1380,11 +1401,17 @@ namespace Resto.Front.Api.RalvoRio
             _logger.InfoOrder("On Order deleted", order, nameof(OrderStorning));
             Api api = new Api();
             api.Token= Settings.Default.Token;
-            api
+            api.Proxy = API.Proxy;
+            var result = api
                 .send(new CancelPurchaseRequest()
             {
                 external_purchase_id = order.Id.ToString(),
                 }, true);
+            if (result?.success == true)
+            {
+                data.canceled = true;
+            }
+            Storage.Save(order.Id, true);
         }
 
         public void ShowInfo((IViewManager viewManager, IReceiptPrinter receiptPrinter) ctx)
@@ -2177,6 +2204,7 @@ namespace Resto.Front.Api.RalvoRio
                 if (data == null || data.response == null || data.response.name == null)
                 {
                     ScreenHelper.Hide();
+                    return;
                 }
 
 
@@ -2234,11 +2262,19 @@ namespace Resto.Front.Api.RalvoRio
                 dispatcherThread.SetApartmentState(ApartmentState.STA);
                 dispatcherThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
+        /// <summary>True when the plug-in started the UI dispatcher itself; the host's own one is left running.</summary>
+        private static bool ownsUiDispatcher;
+
         private static void ShutdownUiDispatcher()
         {
+            if (!ownsUiDispatcher)
+            {
+                return;
+            }
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }

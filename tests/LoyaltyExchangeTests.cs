@@ -70,6 +70,9 @@ public class LoyaltyExchangeTests : Harness
         var wrong = Exchange("Payment", new { orderId = order.Id, sum = 100, sms_code = code == "1111" ? "2222" : "1111" });
         Assert.Equal(Ui.WrongSmsCodeShort, (string)wrong["error_message"]);
         Assert.Equal(0m, Sum(order, Main));
+        var tooMuch = Exchange("Payment", new { orderId = order.Id, sum = 200, sms_code = code });
+        Assert.Equal(string.Format(Ui.MaxBonusesToPay, 157.5m), (string)tooMuch["error_message"]);
+        Assert.Equal(0m, Sum(order, Main));
 
         Assert.False((bool)Exchange("Payment", new { orderId = order.Id, sum = 100, sms_code = code })["error"]);
         Assert.Equal(100m, Sum(order, Main));

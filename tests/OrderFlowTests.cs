@@ -46,6 +46,8 @@ public class OrderFlowTests : Harness
     [Fact]
     public void DoneChequeRegistersThePurchaseAndResendsAfterARefusal()
     {
+        // A record whose order the host no longer knows does not stop the resend of the others.
+        Plugin.Storage.AddData(new Resto.Front.Api.RalvoRio.Models.StorageItem { orderId = Guid.NewGuid(), processed = false }, false);
         var order = CheckedIn(Anna);
         var port = Service.Port;
         Settings.Default.ApiPath = $"127.0.0.1:{JsonServer.FreePort()}/api";
@@ -109,14 +111,25 @@ public class OrderFlowTests : Harness
     public void StornoCancelsThePurchaseOnce()
     {
         var order = CheckedIn(Anna);
+        var unsent = CheckedIn(Anna);
         Plugin.OnCashRegisterChequePrinted(order.Id);
         Assert.Equal(317.5m, Balance(Anna));
+        var port = Service.Port;
+        Settings.Default.ApiPath = $"127.0.0.1:{JsonServer.FreePort()}/api";
+        Plugin.OnCashRegisterChequePrinted(unsent.Id);
 
+        // A cancel that does not reach the service is sent again by the next storno.
+        Assert.Throws<System.Net.WebException>(() => Call("OrderStorning", ((IOrder)order, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter)));
+        Assert.Throws<System.Net.WebException>(() => Call("OrderStorning", ((IOrder)unsent, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter)));
+        Settings.Default.ApiPath = $"localhost:{port}/api";
         Call("OrderStorning", ((IOrder)order, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter));
         Call("OrderStorning", ((IOrder)order, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter));
+        // A storned order whose purchase never went out is not sent by the offline resend.
+        Call("callback", (object)null);
 
         Assert.Equal(300m, Balance(Anna));
         Assert.Single(Sent("purchase-cancel"));
+        Assert.Single(Sent("purchase"));
         Assert.True(Data(order.Id).canceled);
     }
 

@@ -59,6 +59,22 @@ public class ServiceTests : Harness
     }
 
     [Fact]
+    public void DisposeStopsTheWaiterServer()
+    {
+        var server = new HttpServer(1);
+        var port = JsonServer.FreePort();
+        server.Start(port);
+        typeof(Plugin).GetField("server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Plugin, server);
+
+        // Without WPF here, Dispose goes no further than the UI dispatcher, which it reaches after the server.
+        Assert.ThrowsAny<Exception>(() => Plugin.Dispose());
+
+        var free = new TcpListener(IPAddress.Loopback, port);
+        free.Start();
+        free.Stop();
+    }
+
+    [Fact]
     public void MenuAndStopListAreUploadedToTheBucket()
     {
         var root = AppDomain.CurrentDomain.BaseDirectory;
