@@ -2,7 +2,7 @@ using System;
 
 namespace Resto.Front.Api.RalvoRio.Extensions
 {
-    public static class GuidExtensionscs
+    public static class GuidExtensions
     {
         /// <summary>
         /// Формируем сокращённую строку из ID: первые и последние showCharsCount знаков через две точки, иначе полный ID
