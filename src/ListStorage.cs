@@ -86,7 +86,7 @@ public class ListStorage<T> where T : IStorageItem
                 try
                 {
                     PluginContext.Operations.CallExternalOperation<string, string>(
-                        21023018,
+                        RalvoRio.ModuleId,
                         "Resto.Front.Api.RalvoRio",
                         "Sync",
                         JsonConvert.SerializeObject(item),
