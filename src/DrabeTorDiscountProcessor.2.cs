@@ -37,7 +37,7 @@ namespace Resto.Front.Api.RalvoRio
         /// Built once when the processor is created; if either type is missing at that moment its
         /// slot holds Guid.Empty and never matches a payment later.
         /// </summary>
-        private List<Guid> paymentsGuid = new List<Guid> { RalvoRio.Main?.Id ?? Guid.Empty, RalvoRio.DiscountType?.Id ?? Guid.Empty };
+        private List<Guid> paymentTypeIds = new List<Guid> { RalvoRio.Main?.Id ?? Guid.Empty, RalvoRio.DiscountType?.Id ?? Guid.Empty };
 
         public string PaymentSystemKey => paymentSystemKey;
 
@@ -142,7 +142,7 @@ namespace Resto.Front.Api.RalvoRio
         {
             IEditSession session = operationService.CreateEditSession();
             //Помечаем все дочерние чеки с указанными ID как удалённые
-            foreach (var childItem in order.Payments.Where(a => paymentsGuid.Contains(a.Type.Id) && !a.IsPrepay))
+            foreach (var childItem in order.Payments.Where(a => paymentTypeIds.Contains(a.Type.Id) && !a.IsPrepay))
             {
                 session.DeletePaymentItem(childItem, order);
             }

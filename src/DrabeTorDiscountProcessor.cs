@@ -30,7 +30,7 @@ namespace Resto.Front.Api.RalvoRio
         /// Ids are read on each use: the processors are created before both payment types can be
         /// found. If Main or DiscountType is still null, Guid.Empty stands in its place.
         /// </summary>
-        private List<Guid> paymentsGuid => new List<Guid>()
+        private List<Guid> paymentTypeIds => new List<Guid>()
         {
             RalvoRio.Main?.Id ?? Guid.Empty,
             RalvoRio.DiscountType?.Id ?? Guid.Empty,
@@ -154,7 +154,7 @@ namespace Resto.Front.Api.RalvoRio
             // Removes every non-prepay item of either plugin payment type in one session.
             // Submission happens only if something was removed.
             var editSession = operationService.CreateEditSession();
-            foreach (var payment in order.Payments.Where(a => paymentsGuid.Contains(a.Type.Id) && !a.IsPrepay))
+            foreach (var payment in order.Payments.Where(a => paymentTypeIds.Contains(a.Type.Id) && !a.IsPrepay))
                 editSession.DeletePaymentItem(payment, order);
 
             if (editSession.HasChanges)
@@ -174,7 +174,6 @@ namespace Resto.Front.Api.RalvoRio
                     {
                         _logger.ErrorOrder("Error removing discount: " + error, order, "OnPaymentDeleting");
                     }
-                    var storage = RalvoRio.Storage.GetData(order.Id);
                     // Guest data is kept while the current screen is the order edit screen and
                     // removed otherwise.
                     if (!(RalvoRio.screen is IOrderEditScreen))

@@ -307,7 +307,7 @@ namespace Resto.Front.Api.RalvoRio
 			{
                 RalvoRio.Storage.Save(order.Id, true);
 				// Runs on every exit path, including the early return where data is null.
-				RalvoRio.ToogleUserPoints(data);
+				RalvoRio.ToggleUserPoints(data);
             }
         }
 

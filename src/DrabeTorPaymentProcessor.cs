@@ -29,7 +29,7 @@ namespace Resto.Front.Api.RalvoRio
     /// </summary>
     public class DrabeTorPaymentProcessor : IPaymentProcessor
     {
-        private List<Guid> paymentsGuid = new List<Guid>{ RalvoRio.Main?.Id ?? Guid.Empty,
+        private List<Guid> paymentTypeIds = new List<Guid>{ RalvoRio.Main?.Id ?? Guid.Empty,
                                                           RalvoRio.DiscountType?.Id ?? Guid.Empty,
                                                         };
         private static readonly PluginLogger _logger = new PluginLogger("DrabeTorPaymentProcessor");
@@ -243,9 +243,7 @@ namespace Resto.Front.Api.RalvoRio
                         {
                             try
                             {
-                                UserWindow userWindow = null;
-
-                                userWindow = new UserWindow(ref payInfo, ref response, order.ResultSum, RalvoRio.API, cashier.Name, order, viewManager);
+                                var userWindow = new UserWindow(ref payInfo, ref response, order.ResultSum, RalvoRio.API, cashier.Name, order, viewManager);
                                 
                                 userWindow.ShowDialog();
 
@@ -253,8 +251,8 @@ namespace Resto.Front.Api.RalvoRio
 
                                 // When the window returns no response or promocode, the previous
                                 // values stay.
-                                response = userWindow?.response ?? response;
-                                data.promocode = userWindow?.Promocode ?? data.promocode;
+                                response = userWindow.response ?? response;
+                                data.promocode = userWindow.Promocode ?? data.promocode;
 
                                 if (userWindow.Actions == Actions.Change)
                                 {
@@ -393,7 +391,7 @@ namespace Resto.Front.Api.RalvoRio
             {
                 RalvoRio.Storage.Save(order.Id);
                 // data is null here when nothing was stored for the order.
-                RalvoRio.ToogleUserPoints(data);
+                RalvoRio.ToggleUserPoints(data);
             }
         }
 
@@ -462,7 +460,7 @@ namespace Resto.Front.Api.RalvoRio
 
                     foreach (ChequeItem item in cheque)
                     {
-                        var j = new PurchaseRequestItem
+                        var purchaseItem = new PurchaseRequestItem
                         {
                             amount = item.amount,
                             cost = 0,
@@ -477,13 +475,13 @@ namespace Resto.Front.Api.RalvoRio
                         // A negative discount is folded into the amount so the service gets a
                         // non-negative discount. Example: amount 100, discount -10 becomes amount
                         // 110, discount 0.
-                        if(j.discount < 0)
+                        if(purchaseItem.discount < 0)
                         {
-                            j.amount -= j.discount;
-                            j.discount = 0;
+                            purchaseItem.amount -= purchaseItem.discount;
+                            purchaseItem.discount = 0;
                         }
 
-                        items.Add(j);
+                        items.Add(purchaseItem);
                     }
 
                     // SMS is asked only when the flag is true. In kiosk mode an SMS verified
@@ -616,7 +614,7 @@ namespace Resto.Front.Api.RalvoRio
 
         private void ReturnPaymentInternal(Guid? orderId)
         {
-            IOrder order = PluginContext.Operations.GetOrderById(((Guid)orderId));
+            IOrder order = PluginContext.Operations.GetOrderById((Guid)orderId);
 
             StorageItem storageData = RalvoRio.Storage.GetData(order.Id);
 

@@ -260,11 +260,11 @@ public static class Helper
     public static XElement GetDoc(IEnumerable<string> lines)
     {
         var doc = new XElement("doc");
-        var qregex = new Regex("<QRCODE (.*?)>");
+        var regex = new Regex("<QRCODE (.*?)>");
         foreach (var line in lines)
         {
             var s = line;
-            var match = qregex.Match(s);
+            var match = regex.Match(s);
             if (match.Success)
             {
                 doc.Add(new XElement("qrcode", match.Groups[1].Value));

@@ -99,7 +99,7 @@ namespace Resto.Front.Api.RalvoRio
                 Sync(orderId.Value);
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             lock (lock_obj)
                 storage.RemoveAllData();

@@ -26,9 +26,9 @@ namespace Resto.Front.Api.RalvoRio
             // <BREAK> markers become line breaks. Splitting on '\n' alone leaves each '\r' in
             // place, and whitespace-only lines are skipped.
             data = data.Replace("<BREAK>", "\r\n");
-            foreach (var VARIABLE in data.Split(new char[] { '\n'}, System.StringSplitOptions.RemoveEmptyEntries).Where(a => !string.IsNullOrWhiteSpace(a)))
+            foreach (var line in data.Split(new char[] { '\n'}, System.StringSplitOptions.RemoveEmptyEntries).Where(a => !string.IsNullOrWhiteSpace(a)))
             {
-                this.text.AppendText(VARIABLE + "  \r\n");
+                this.text.AppendText(line + "  \r\n");
             }
         }
 
@@ -51,10 +51,10 @@ namespace Resto.Front.Api.RalvoRio
             Text = Text.Replace("<BREAK>", "\r\n");
             // Splitting on both characters yields an empty entry between each "\r\n" pair. The
             // blank check drops these, so each non-blank line becomes one "left" element.
-            foreach (var VARIABLE in Text.Split(new char[] { '\r', '\n'}))
+            foreach (var line in Text.Split(new char[] { '\r', '\n'}))
             {
-                if (!string.IsNullOrWhiteSpace(VARIABLE))
-                    root.Add(new XElement("left", VARIABLE));
+                if (!string.IsNullOrWhiteSpace(line))
+                    root.Add(new XElement("left", line));
             }
             var printer = PluginContext.Operations.GetReportPrinter();
             _logger.Info("pr " + printer?.Id + " " + printer?.CheckIsConfigured, "Button_Print");

@@ -46,13 +46,13 @@ namespace Resto.Front.Api.RalvoRio
         private readonly Stack<IDisposable> subscriptions;
         private HttpServer server;
         public static IDisposable button;
-        private Timer timer1;
-        private Timer timer2;
+        private Timer offline_sending_timer;
+        private Timer upload_menu_timer;
         private Regex menu_time_regex;
         public void Dispose()
         {
-            timer1?.Dispose();
-            timer2?.Dispose();
+            offline_sending_timer?.Dispose();
+            upload_menu_timer?.Dispose();
             server?.Dispose();
             ShutdownUiDispatcher();
             while (subscriptions.Count > 0)
@@ -147,7 +147,7 @@ namespace Resto.Front.Api.RalvoRio
                 subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("DrabeTor", ButtonClick));
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("DrabeTor - выгрузить меню", MenuButtonClick));
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("DrabeTor: Информация о клиенте", ShowInfo));
-                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltySettings", LoyaltySettting));
+                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltySettings", LoyaltySettings));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Checkin", Checkin));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltyStatus", Status));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Payment", Payment));
@@ -177,11 +177,11 @@ namespace Resto.Front.Api.RalvoRio
                 }
                 if (Properties.Settings.Default.use_offline_sending)
                 {
-                    timer1 = new Timer(callback, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                    offline_sending_timer = new Timer(send_unprocessed, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
                 }
                 if(Properties.Settings.Default.upload_menu)
                 {
-                    timer2 = new Timer(menu_upload, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                    upload_menu_timer = new Timer(menu_upload, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
                     menu_time_regex = new Regex(Properties.Settings.Default.upload_menu_time.Replace("*", "."));
                 }
 
@@ -206,7 +206,7 @@ namespace Resto.Front.Api.RalvoRio
                 var time = DateTime.Now.ToString("HH:mm");
                 if (state != null || menu_time_regex?.Match(time).Success == true)
                 {
-                    PluginContext.Log.Info($"Time {time} mathes regex {Properties.Settings.Default.upload_menu_time}");
+                    PluginContext.Log.Info($"Time {time} matches regex {Properties.Settings.Default.upload_menu_time}");
                     var configsS3 = new AmazonS3Config();
                     configsS3.ServiceURL = Properties.Settings.Default.s3_url;
                     var paths = GenerateMenuFiles();
@@ -534,7 +534,7 @@ namespace Resto.Front.Api.RalvoRio
                 Storage.AddData(data, true);
             }
             Helper.AddClient(order.Id, data, response);
-            ToogleUserPoints(data);
+            ToggleUserPoints(data);
 
 
             WriteOffRequestRequest request1 = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), response, null, legal_name);
@@ -566,7 +566,7 @@ namespace Resto.Front.Api.RalvoRio
 
         }
 
-        private string LoyaltySettting(ValueTuple<string, string, int, Guid> arg)
+        private string LoyaltySettings(ValueTuple<string, string, int, Guid> arg)
         {
             return Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
@@ -800,7 +800,7 @@ namespace Resto.Front.Api.RalvoRio
             return legal_name;
         }
 
-        private void callback(object state)
+        private void send_unprocessed(object state)
         {
             var data = Storage.GetAllData().Where(a => a.processed == false).ToList();
             PluginContext.Log.Info("Not processed: " + data.Count);
@@ -921,7 +921,7 @@ namespace Resto.Front.Api.RalvoRio
                                         Storage.AddData(data, true);
                                         
                                         SendAnswer(response, 204, null);
-                                        ToogleUserPoints(data);
+                                        ToggleUserPoints(data);
                                     }
                                     else
                                     {
@@ -930,7 +930,7 @@ namespace Resto.Front.Api.RalvoRio
                                         if (data != null)
                                             PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(orderId)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
                                         SendAnswer(response, 204, null);
-                                        ToogleUserPoints(null);
+                                        ToggleUserPoints(null);
                                     }
                                     break;
                                 case "loyalty":
@@ -1027,7 +1027,7 @@ namespace Resto.Front.Api.RalvoRio
 
         private void CafeSessionClosing(ValueTuple<IReceiptPrinter, IViewManager> obj)
         {
-            RalvoRio.Storage.RemoveAllata();
+            RalvoRio.Storage.RemoveAllData();
             RalvoRio.Storage.Save(null, true);
         }
 
@@ -1193,7 +1193,7 @@ namespace Resto.Front.Api.RalvoRio
                         }
                         Helper.AddClient(ctx.Item1.Id, data, info, ctx.Item2);
 
-                        RalvoRio.ToogleUserPoints(data);
+                        RalvoRio.ToggleUserPoints(data);
                         WriteOffRequestRequest request1 = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(ctx.Item1.Id), info, null, legal_name);
                         bool flag = false;
                         do
@@ -1327,7 +1327,7 @@ namespace Resto.Front.Api.RalvoRio
                                     legal_name = legal_name
                                 }, true);
                             }
-                            RalvoRio.ToogleUserPoints(RalvoRio.Storage.GetData(ctx.Item1.Id));
+                            RalvoRio.ToggleUserPoints(RalvoRio.Storage.GetData(ctx.Item1.Id));
                         }
                         else
                         {
@@ -1474,7 +1474,7 @@ namespace Resto.Front.Api.RalvoRio
                 }
                 finally
                 {
-                    PluginContext.Log.InfoFormat("Finallt CashChequePrinting");
+                    PluginContext.Log.InfoFormat("Finally CashChequePrinting");
                     RalvoRio.Storage.Save(id, true);
                 }
             }
@@ -1630,7 +1630,7 @@ namespace Resto.Front.Api.RalvoRio
                                 data.identifier = externalData;
                             }
                           
-                            ToogleUserPoints(data);
+                            ToggleUserPoints(data);
                         }
 
                     }
@@ -1730,7 +1730,7 @@ namespace Resto.Front.Api.RalvoRio
 
         }
 
-        public static void ToogleUserPoints(StorageItem data = null)
+        public static void ToggleUserPoints(StorageItem data = null)
         {
             try
             {

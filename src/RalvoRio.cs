@@ -60,7 +60,7 @@ namespace Resto.Front.Api.RalvoRio
         public const int ModuleId = 21023018;
         private readonly Stack<IDisposable> subscriptions;
         HttpServer server;
-        Timer timer;
+        Timer payment_screen_timer;
 
         public static List<Guid> cancelled = new List<Guid>();
         public static IDisposable button;
@@ -70,9 +70,9 @@ namespace Resto.Front.Api.RalvoRio
         public static Api API { get; set; }
         public void Dispose()
         {
-            timer?.Dispose();
-            timer1?.Dispose();
-            timer2?.Dispose();
+            payment_screen_timer?.Dispose();
+            offline_sending_timer?.Dispose();
+            upload_menu_timer?.Dispose();
             order_changed_timer?.Dispose();
             server?.Dispose();
             ShutdownUiDispatcher();
@@ -136,8 +136,8 @@ namespace Resto.Front.Api.RalvoRio
 
 
 
-        System.Threading.Timer timer1;
-        System.Threading.Timer timer2;
+        System.Threading.Timer offline_sending_timer;
+        System.Threading.Timer upload_menu_timer;
         public RalvoRio()
         {
             Ui.ApplyLanguage();
@@ -194,11 +194,11 @@ namespace Resto.Front.Api.RalvoRio
                 subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigateToPaymentScreen));
                 subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(OrderSplit));
 
-                subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe((Guid ctx) =>
+                subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe((Guid orderId) =>
                 {
-                    _logger.Info($"CashChequePrinting. Order: {ctx}", "CachChequePrinting");
+                    _logger.Info($"CashChequePrinting. Order: {orderId}", "CashChequePrinting");
                     ShortenedChequeExtensions result = new ShortenedChequeExtensions();
-                    result.AfterCheque = this.BillChequePrinting(ctx).AfterFooter;
+                    result.AfterCheque = this.BillChequePrinting(orderId).AfterFooter;
                     return result;
                 }));
 
@@ -213,14 +213,14 @@ namespace Resto.Front.Api.RalvoRio
                 subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(CafeSessionClosing));
                 subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("DrabeTor", ButtonClick));
 
-                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu(Resto.Front.Api.RalvoRio.Properties.Ui.UploadMenu, MenuButtonClick));
+                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu(Ui.UploadMenu, MenuButtonClick));
 
 
-                string data_delivery = @"M501.651 290.245V393.565L892.661 166.742C895.224 165.236 897.636 164.332 900.047 163.429C928.386 151.53 950.393 166.441 950.393 200.178C950.393 236.777 924.467 283.618 892.511 301.842L501.5 526.406V632.588L892.511 405.765C895.073 404.259 897.485 403.355 899.897 402.301C928.235 390.402 950.243 405.313 950.243 439.05C950.243 475.649 924.316 522.49 892.36 540.714L501.35 765.278V869.051L1003 579.572V0.766602L501.35 289.793V290.245H501.651Z M445.254 396.464C445.104 394.507 444.803 392.55 444.652 390.594C444.2 385.477 443.448 380.36 442.695 375.242C442.394 373.436 442.093 371.63 441.791 369.824C439.382 355.827 435.92 341.981 431.553 328.586C431.252 327.683 430.951 326.78 430.65 326.028C428.542 319.706 426.283 313.536 423.874 307.516C423.573 306.914 423.423 306.161 423.122 305.559C414.69 284.79 404.151 265.525 392.256 248.518C375.694 225.039 356.422 206.226 335.795 194.939L0.791016 1.8418V104.787L247.263 247.314L310.651 283.886C342.57 302.097 368.467 348.904 368.467 385.477C368.467 419.19 346.485 434.09 318.179 422.2L0.941583 238.886V343.637L335.945 536.733C343.624 540.797 351.002 543.807 358.229 545.463C369.069 548.021 379.308 548.021 388.643 545.613C423.122 536.884 446.459 478.187 446.459 416.631C446.459 409.858 446.158 403.236 445.556 396.313";
-                subscriptions.Push(PluginContext.Operations.AddButtonToDeliveryOrderEditScreen("DrabeTor", true, true, ButtonClick, data_delivery));
-                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu(Resto.Front.Api.RalvoRio.Properties.Ui.ClientInfo, ShowInfo));
+                string delivery_icon = @"M501.651 290.245V393.565L892.661 166.742C895.224 165.236 897.636 164.332 900.047 163.429C928.386 151.53 950.393 166.441 950.393 200.178C950.393 236.777 924.467 283.618 892.511 301.842L501.5 526.406V632.588L892.511 405.765C895.073 404.259 897.485 403.355 899.897 402.301C928.235 390.402 950.243 405.313 950.243 439.05C950.243 475.649 924.316 522.49 892.36 540.714L501.35 765.278V869.051L1003 579.572V0.766602L501.35 289.793V290.245H501.651Z M445.254 396.464C445.104 394.507 444.803 392.55 444.652 390.594C444.2 385.477 443.448 380.36 442.695 375.242C442.394 373.436 442.093 371.63 441.791 369.824C439.382 355.827 435.92 341.981 431.553 328.586C431.252 327.683 430.951 326.78 430.65 326.028C428.542 319.706 426.283 313.536 423.874 307.516C423.573 306.914 423.423 306.161 423.122 305.559C414.69 284.79 404.151 265.525 392.256 248.518C375.694 225.039 356.422 206.226 335.795 194.939L0.791016 1.8418V104.787L247.263 247.314L310.651 283.886C342.57 302.097 368.467 348.904 368.467 385.477C368.467 419.19 346.485 434.09 318.179 422.2L0.941583 238.886V343.637L335.945 536.733C343.624 540.797 351.002 543.807 358.229 545.463C369.069 548.021 379.308 548.021 388.643 545.613C423.122 536.884 446.459 478.187 446.459 416.631C446.459 409.858 446.158 403.236 445.556 396.313";
+                subscriptions.Push(PluginContext.Operations.AddButtonToDeliveryOrderEditScreen("DrabeTor", true, true, ButtonClick, delivery_icon));
+                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu(Ui.ClientInfo, ShowInfo));
 
-                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltySettings", LoyaltySettting));
+                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltySettings", LoyaltySettings));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Checkin", Checkin));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "LoyaltyStatus", Status));
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Payment", Payment));
@@ -252,11 +252,11 @@ namespace Resto.Front.Api.RalvoRio
 
                 if (Settings.Default.use_offline_sending)
                 {
-                    timer1 = new Timer(new TimerCallback(callback), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                    offline_sending_timer = new Timer(new TimerCallback(send_unprocessed), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
                 }
                 if (Settings.Default.upload_menu)
                 {
-                    timer2 = new Timer(new TimerCallback(menu_upload), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                    upload_menu_timer = new Timer(new TimerCallback(menu_upload), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
                     menu_time_regex = new System.Text.RegularExpressions.Regex(Settings.Default.upload_menu_time.Replace("*", "."));
                 }
 
@@ -288,13 +288,13 @@ namespace Resto.Front.Api.RalvoRio
             {
                     PluginContext.Log.Info("premium_payment_item exists");
                     var index = ctx.paymentScreen.Payments.ToList().IndexOf(premium_payment_item);
-                    PluginContext.Log.Info($"Index {index}, cout = {ctx.paymentScreen.Payments.Count}");
+                    PluginContext.Log.Info($"Index {index}, count = {ctx.paymentScreen.Payments.Count}");
                     if (index != ctx.paymentScreen.Payments.Count - 1)
                 {
                         PluginContext.Log.Info("Start timer");
-                        timer?.Change(TimeSpan.FromSeconds(1000), TimeSpan.FromSeconds(1000));
-                        timer?.Dispose();
-                        timer = new Timer(new TimerCallback(payment_screen_updated_callback), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1000));
+                        payment_screen_timer?.Change(TimeSpan.FromSeconds(1000), TimeSpan.FromSeconds(1000));
+                        payment_screen_timer?.Dispose();
+                        payment_screen_timer = new Timer(new TimerCallback(payment_screen_updated_callback), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1000));
                     }
                 }
             }
@@ -397,14 +397,14 @@ namespace Resto.Front.Api.RalvoRio
                 var time_now = (DateTime.Now).ToString("HH:mm");
                 if (state != null || (menu_time_regex?.Match(time_now).Success ?? false))
                 {
-                    _logger.Info($"Time {time_now} mathes regex {Settings.Default.upload_menu_time}", nameof(menu_upload));
+                    _logger.Info($"Time {time_now} matches regex {Settings.Default.upload_menu_time}", nameof(menu_upload));
                     AmazonS3Config configsS3 = new AmazonS3Config { ServiceURL = Properties.Settings.Default.s3_url };
 
                     
-                    var (path1, path2) = GenerateMenuFiles();
-                    _logger.Info($"Upload files {path1}, {path2}", nameof(menu_upload));
-                    SendFile(configsS3, path1);
-                    SendFile(configsS3, path2);
+                    var (menu_path, stoplist_path) = GenerateMenuFiles();
+                    _logger.Info($"Upload files {menu_path}, {stoplist_path}", nameof(menu_upload));
+                    SendFile(configsS3, menu_path);
+                    SendFile(configsS3, stoplist_path);
 
                 }
             }
@@ -414,9 +414,9 @@ namespace Resto.Front.Api.RalvoRio
             }
         }
 
-        static void SendFile(AmazonS3Config configsS3, string path1)
+        static void SendFile(AmazonS3Config configsS3, string path)
         {
-            _logger.Info($"Send file {path1}", nameof(SendFile));
+            _logger.Info($"Send file {path}", nameof(SendFile));
             using var s3 = new AmazonS3Client(Settings.Default.key_name, Settings.Default.key_value, configsS3);
             try
             {
@@ -425,14 +425,14 @@ namespace Resto.Front.Api.RalvoRio
                 PutObjectRequest request = new PutObjectRequest
                 {
                     BucketName = bucket_name,
-                    Key = Path.GetFileName(path1),
-                    FilePath = path1
+                    Key = Path.GetFileName(path),
+                    FilePath = path
                 };
                 request.Timeout = TimeSpan.FromSeconds(15);
                 request.ReadWriteTimeout = TimeSpan.FromSeconds(15);
 
-                var response1 = s3.PutObjectAsync(request).Result;
-                _logger.Info($"Successfully uploaded {keyName} to {bucket_name}. ETag: {response1.ETag}", nameof(SendFile));
+                var response = s3.PutObjectAsync(request).Result;
+                _logger.Info($"Successfully uploaded {keyName} to {bucket_name}. ETag: {response.ETag}", nameof(SendFile));
             }
             catch (AmazonS3Exception ex)
             {
@@ -454,25 +454,25 @@ namespace Resto.Front.Api.RalvoRio
             HierarchicalMenu menu = PluginContext.Operations.GetHierarchicalMenu();
             var stoplist = PluginContext.Operations.GetStopListProductsRemainingAmounts();
             var json = GetMenu(null, menu.ProductGroups, menu.Products);
-            var restorant = PluginContext.Operations.GetHostRestaurant();
-            var json_path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), $"{restorant.CrmId}_menu.json");
-            var json_path2 = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), $"{restorant.CrmId}_stoplist.json");
-            _logger.Info(json_path, nameof(GenerateMenuFiles));
-            File.WriteAllText(json_path, JsonConvert.SerializeObject(json, new JsonSerializerSettings
+            var restaurant = PluginContext.Operations.GetHostRestaurant();
+            var menu_path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), $"{restaurant.CrmId}_menu.json");
+            var stoplist_path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), $"{restaurant.CrmId}_stoplist.json");
+            _logger.Info(menu_path, nameof(GenerateMenuFiles));
+            File.WriteAllText(menu_path, JsonConvert.SerializeObject(json, new JsonSerializerSettings
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 Formatting = Newtonsoft.Json.Formatting.Indented
      
             }));
 
-            File.WriteAllText(json_path2, JsonConvert.SerializeObject(stoplist.Select(x => new { product=x.Key.Product, size = x.Key.ProductSize, remainings = x.Value }), new JsonSerializerSettings
+            File.WriteAllText(stoplist_path, JsonConvert.SerializeObject(stoplist.Select(x => new { product=x.Key.Product, size = x.Key.ProductSize, remainings = x.Value }), new JsonSerializerSettings
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 Formatting = Newtonsoft.Json.Formatting.Indented
 
             }));
 
-            return (json_path, json_path2);
+            return (menu_path, stoplist_path);
         }
 
         object GetMenu(IProductGroup group, IReadOnlyList<IProductGroup> productGroups, IReadOnlyList<IProduct> products)
@@ -494,12 +494,12 @@ namespace Resto.Front.Api.RalvoRio
                 child_groups = new List<object>()
                 };
 
-            foreach (var group1 in productGroups)
+            foreach (var child_group in productGroups)
             {
                 result.child_groups
                     .Add(
-                        GetMenu(group1,
-                            group1.GetChildGroups(), group1.GetChildProducts())
+                        GetMenu(child_group,
+                            child_group.GetChildGroups(), child_group.GetChildProducts())
                      );
             }
 
@@ -531,8 +531,8 @@ namespace Resto.Front.Api.RalvoRio
                     return null;
                 }
                 var info = data.response;
-                var chusrr = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), info, null, data, legal_name, null);
-                var write_off = API.send(chusrr, true) as WriteOffRequestResponse;
+                var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), info, null, data, legal_name, null);
+                var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
                 data.write_off = write_off;
 
                 return Newtonsoft.Json.JsonConvert.SerializeObject(
@@ -586,18 +586,18 @@ namespace Resto.Front.Api.RalvoRio
                     Storage.Save(null, true);
                 }
 
-                var kresult = Helper.SetType(Main, order.Id, 0, 0, 0, PluginContext.Operations, 3);
+                var result = Helper.SetType(Main, order.Id, 0, 0, 0, PluginContext.Operations, 3);
 
-                if (!string.IsNullOrEmpty(kresult))
+                if (!string.IsNullOrEmpty(result))
                 {
-                    return JsonConvert.SerializeObject(new { error = true, error_message = kresult });
+                    return JsonConvert.SerializeObject(new { error = true, error_message = result });
                 }
                 return JsonConvert.SerializeObject(new { error = false });
             }
 
             var legal_name = GetLegalName(order.Id);
-            var wwwwww = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), data.response, null, data, legal_name, null);
-            var write_off = API.send(wwwwww, true) as WriteOffRequestResponse;
+            var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), data.response, null, data, legal_name, null);
+            var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
             data.write_off = write_off;
             if (data.response.write_off_confirmation_required ?? false)
             {
@@ -615,10 +615,10 @@ namespace Resto.Front.Api.RalvoRio
                     data.write = request.sum;
                     data.sms_verified = true;
                     Storage.Save(null, true);
-                    var result1 = Helper.SetType(Main, order.Id, request.sum, request.sum, request.sum, PluginContext.Operations, 3);
-                    if (!string.IsNullOrEmpty(result1))
+                    var result = Helper.SetType(Main, order.Id, request.sum, request.sum, request.sum, PluginContext.Operations, 3);
+                    if (!string.IsNullOrEmpty(result))
                     {
-                        return JsonConvert.SerializeObject(new { error = true, error_message = result1 });
+                        return JsonConvert.SerializeObject(new { error = true, error_message = result });
                     }
 
                     return JsonConvert.SerializeObject(new { error = false });
@@ -639,10 +639,10 @@ namespace Resto.Front.Api.RalvoRio
                 }
                 data.write = request.sum;
                 Storage.Save(null, true);
-                var result1 = Helper.SetType(Main, order.Id, request.sum, request.sum, request.sum, PluginContext.Operations, 3);
-                if (!string.IsNullOrEmpty(result1))
+                var result = Helper.SetType(Main, order.Id, request.sum, request.sum, request.sum, PluginContext.Operations, 3);
+                if (!string.IsNullOrEmpty(result))
                 {
-                    return JsonConvert.SerializeObject(new { error = true, error_message = result1 });
+                    return JsonConvert.SerializeObject(new { error = true, error_message = result });
                 }
 
                 return JsonConvert.SerializeObject(new { error = false });
@@ -742,11 +742,11 @@ namespace Resto.Front.Api.RalvoRio
             Helper.AddClient(order.Id, data, info, null);
 
 
-            ToogleUserPoints(data);
+            ToggleUserPoints(data);
 
-            var chusrr = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), info, null, data, legal_name, null);
-            chusrr.promocode = request.promocode;
-            var response = API.send(chusrr, true) as WriteOffRequestResponse;
+            var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(order.Id), info, null, data, legal_name, null);
+            write_off_request.promocode = request.promocode;
+            var response = API.send(write_off_request, true) as WriteOffRequestResponse;
             Helper.SetType(Discount, order.Id, response.total_discount_drabetor, response.total_discount_drabetor, response.total_discount_drabetor, PluginContext.Operations);
             data.write_off = response;
             data.sale_channel = request.sale_channel;
@@ -763,7 +763,7 @@ namespace Resto.Front.Api.RalvoRio
 
 
 
-        string LoyaltySettting((string, string, int, Guid) arg)
+        string LoyaltySettings((string, string, int, Guid) arg)
         {
             return JsonConvert.SerializeObject(new
             {
@@ -820,10 +820,10 @@ namespace Resto.Front.Api.RalvoRio
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore
             }), order, nameof(SetDiscount));
-            var d1 = order
+            var applied_discount = order
                     .AppliedDiscounts
                     .FirstOrDefault();
-            if (d1 != null && d1.Discount.DiscountType.Id == Discount.Id && d1.DiscountSum == discount_sum)
+            if (applied_discount != null && applied_discount.Discount.DiscountType.Id == Discount.Id && applied_discount.DiscountSum == discount_sum)
             {
                 _logger.InfoOrder("Discount already exists", order, nameof(SetDiscount));
                 return "";
@@ -921,15 +921,15 @@ namespace Resto.Front.Api.RalvoRio
                     .FirstOrDefault(a => a.Discount.DiscountType.Id == Discount.Id);
                 if (discount?.Discount != null)
                 {
-                    var ss = order
+                    var payment_item = order
                     .AppliedDiscounts
                     .FirstOrDefault(p => p.Discount != null && p.Discount.DiscountType.Id == Discount.Id)
                     .Discount?
                     .DiscountPaymentItem;
-                    if (ss != null)
+                    if (payment_item != null)
                     {
                         _logger.InfoOrder("Unprocessing payment for discount", order, nameof(ClearDiscount));
-                        os.UnprocessPayment(PluginContext.Operations.GetOrderById(order.Id), ss, os.AuthenticateByPin(Pin));
+                        os.UnprocessPayment(PluginContext.Operations.GetOrderById(order.Id), payment_item, os.AuthenticateByPin(Pin));
                     }
                     os.DeleteDiscount(order
                         .AppliedDiscounts
@@ -1066,10 +1066,10 @@ namespace Resto.Front.Api.RalvoRio
             return result;
         }
 
-        void callback(object state)
+        void send_unprocessed(object state)
         {
             var data = Storage.GetAllData().Where(a => a.processed == false).ToList();
-            _logger.Info("Not processed: " + data.Count, nameof(callback));
+            _logger.Info("Not processed: " + data.Count, nameof(send_unprocessed));
             foreach (var order in data)
             {
                 try
@@ -1078,7 +1078,7 @@ namespace Resto.Front.Api.RalvoRio
                 }
                 catch (Exception e)
                 {
-                    _logger.Error("Error sending cheque", e, nameof(callback));
+                    _logger.Error("Error sending cheque", e, nameof(send_unprocessed));
                 }
             }
         }
@@ -1104,16 +1104,16 @@ namespace Resto.Front.Api.RalvoRio
                     using (var sr = new StreamReader(request.InputStream))
                     {
                         var path = request.RawUrl.Trim('/');
-                        var str = sr.ReadToEnd();
+                        var body = sr.ReadToEnd();
                         _logger.Info("Path: " + path, nameof(Server_ProcessRequest));
-                        _logger.Info(str, nameof(Server_ProcessRequest));
+                        _logger.Info(body, nameof(Server_ProcessRequest));
 
                         if (path.StartsWith("orders"))
                         {
                             var splitted = path.Split('/');
                             if (splitted.Length != 3)
                             {
-                                SendAnswer(response, 400, new { error = Resto.Front.Api.RalvoRio.Properties.Ui.UnknownCommand });
+                                SendAnswer(response, 400, new { error = Ui.UnknownCommand });
                                 return;
                             }
                             var id = splitted[1];
@@ -1124,7 +1124,7 @@ namespace Resto.Front.Api.RalvoRio
                                 case "checkin":
                                     if (request.HttpMethod == "POST")
                                     {
-                                        var json_data = JsonConvert.DeserializeObject<CheckinRequest>(str);
+                                        var json_data = JsonConvert.DeserializeObject<CheckinRequest>(body);
                                     BuyerInfoResponse card = null;
                                     try
                                         {
@@ -1133,12 +1133,12 @@ namespace Resto.Front.Api.RalvoRio
                                     catch (Exception e)
                                         {
                                             _logger.ErrorOrder("Error getting buyer info", Guid.Parse(id), e, nameof(Server_ProcessRequest));
-                                            SendAnswer(response, 200, new { WaiterMessage = Resto.Front.Api.RalvoRio.Properties.Ui.GuestNotFound });
+                                            SendAnswer(response, 200, new { WaiterMessage = Ui.GuestNotFound });
                                             return;
                                     }
                                     if (card == null)
                                     {
-                                            SendAnswer(response, 200, new { WaiterMessage = Resto.Front.Api.RalvoRio.Properties.Ui.GuestNotFound });
+                                            SendAnswer(response, 200, new { WaiterMessage = Ui.GuestNotFound });
                                             return;
                                     }
 
@@ -1178,15 +1178,15 @@ namespace Resto.Front.Api.RalvoRio
                                         }
 
 
-                                        var chusrr = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(Guid.Parse(id)), card, null, data, null, null);
-                                     var write_off = API.send(chusrr, true) as WriteOffRequestResponse;
+                                        var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(Guid.Parse(id)), card, null, data, null, null);
+                                     var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
                                         data.write_off = write_off;
                                         data.discount = write_off.total_discount_drabetor;
                                      Helper.SetType(Discount, Guid.Parse(id), write_off.total_discount_drabetor, write_off.total_discount_drabetor, write_off.total_discount_drabetor, PluginContext.Operations);
                                         Storage.AddData(data, true);
 
                                         SendAnswer(response, 204, null);
-                                        ToogleUserPoints(data);
+                                        ToggleUserPoints(data);
                                 }
                                     else
                                     {
@@ -1197,7 +1197,7 @@ namespace Resto.Front.Api.RalvoRio
                                             PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(id)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Pin));
                                         }
                                     SendAnswer(response, 204, null);
-                                        ToogleUserPoints(null);
+                                        ToggleUserPoints(null);
                                 }
                                 break;
                                 case "loyalty":
@@ -1227,10 +1227,10 @@ namespace Resto.Front.Api.RalvoRio
                                     }
                                     else
                                     {
-                                        var chusrr =
+                                        var write_off_request =
                                     Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(Guid.Parse(id)),
                                     data.response, data.write_off, data, null, null);
-                                        var write_off = API.send(chusrr, true) as WriteOffRequestResponse;
+                                        var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
 
                                         data.write_off = write_off;
                                         data.discount = write_off.total_discount_drabetor;
@@ -1241,7 +1241,7 @@ namespace Resto.Front.Api.RalvoRio
                                 }
                                 break;
                                 default:
-                                    SendAnswer(response, 400, new { error = Resto.Front.Api.RalvoRio.Properties.Ui.UnknownCommand });
+                                    SendAnswer(response, 400, new { error = Ui.UnknownCommand });
                                     break;
                             }
                             return;
@@ -1291,7 +1291,7 @@ namespace Resto.Front.Api.RalvoRio
             _logger.InfoOrder("BeforeOrderBill", tuple.Item1, nameof(BeforeOrderBill));
             var order_full = PluginContext.Operations.GetOrderById(tuple.Item1.Id);
             var data = Storage.GetData(order_full.Id);
-            _logger.InfoOrder("BeforeOrderBull. Data: " +
+            _logger.InfoOrder("BeforeOrderBill. Data: " +
                         JsonConvert.SerializeObject(data, new JsonSerializerSettings()
                         {
                             ReferenceLoopHandling = ReferenceLoopHandling.Ignore
@@ -1307,7 +1307,7 @@ namespace Resto.Front.Api.RalvoRio
                 if (existPayment.Status == PaymentStatus.New || existPayment.Status == PaymentStatus.Processed)
                 {
                     var oldSum = existPayment.Sum;
-                    _logger.InfoOrder($"BeforeOrderBull. existPayment {existPayment.Type.Name} on sum {oldSum} has status {existPayment.Status}",
+                    _logger.InfoOrder($"BeforeOrderBill. existPayment {existPayment.Type.Name} on sum {oldSum} has status {existPayment.Status}",
                         tuple.Item1, nameof(BeforeOrderBill));
                 }
             }
@@ -1320,7 +1320,7 @@ namespace Resto.Front.Api.RalvoRio
                     discount_pay.Discount.DiscountPaymentItem?.Status == PaymentStatus.Processed))
             {
                 var oldSum = discount_pay.DiscountSum;
-                _logger.InfoOrder($"BeforeOrderBull. existPayment {Discount.Name} on sum {oldSum} has status {discount_pay.Discount.DiscountPaymentItem?.Status}",
+                _logger.InfoOrder($"BeforeOrderBill. existPayment {Discount.Name} on sum {oldSum} has status {discount_pay.Discount.DiscountPaymentItem?.Status}",
                     tuple.Item1, nameof(BeforeOrderBill));
             }
         }
@@ -1433,28 +1433,27 @@ namespace Resto.Front.Api.RalvoRio
                     try
                     {
 
-                        UserWindow cl = null;
                         WriteOffRequestResponse response = null;
 
-                        cl = new UserWindow(ref info, ref response, 0, API, "", null, ctx.viewManager, false);
-                        cl.ShowDialog();
+                        var window = new UserWindow(ref info, ref response, 0, API, "", null, ctx.viewManager, false);
+                        window.ShowDialog();
 
-                        if (cl.Actions == Actions.Change)
+                        if (window.Actions == Actions.Change)
                         {
                             if (info.registration_confirmation_required)
                             {
                                 Helper.VerifySms(Properties.Ui.ConfirmSms, ctx.viewManager, info.phone, true);
                             }
 
-                            var response1 = API.send(cl.Data, false) as BaseResponse;
+                            var resp = API.send(window.Data, false) as BaseResponse;
 
-                            if (response1.success)
+                            if (resp.success)
                             {
                                 info = API.BuyerInfo(number);
                             }
                             else
                             {
-                                PluginContext.Operations.AddErrorMessage(response1.error_description ?? Ui.Error, "DrabeTor", TimeSpan.FromSeconds(5));
+                                PluginContext.Operations.AddErrorMessage(resp.error_description ?? Ui.Error, "DrabeTor", TimeSpan.FromSeconds(5));
                             }
                         }
                     }
@@ -1552,60 +1551,56 @@ namespace Resto.Front.Api.RalvoRio
                                 Helper.AddClient(ctx.order.Id, data, info, ctx.operationService);
                             }
 
-                            ToogleUserPoints(data);
+                            ToggleUserPoints(data);
 
-                            var chusrr = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(ctx.order.Id), info, null, data, legal_name, null);
+                            var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(ctx.order.Id), info, null, data, legal_name, null);
 
 
-                            var flag = false;
+                            var repeat = false;
                             do
                             {
-                                flag = false;
-                                var response = API.send(chusrr, true) as WriteOffRequestResponse;
+                                repeat = false;
+                                var response = API.send(write_off_request, true) as WriteOffRequestResponse;
                                 data.write_off = response;
                                 if (response != null && response.success)
                                 {
                                     data.discount = response.total_discount_drabetor;
 
-                                    var error_message = (string)null;
+                                    string error_message = null;
                                     var error = false;
 
                                     System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                                     {
                                         try
                                         {
-                                            UserWindow cl = null;
-
-
-
-                                            cl = new UserWindow(ref info, ref response, ctx.order.ResultSum, API, ctx.order.Waiter?.Name ?? ctx.order.Cashier?.Name, ctx.order, ctx.viewManager, Properties.Settings.Default.BlockWithdraw);
-                                            cl.ShowDialog();
-                                            _logger.InfoOrder("Action is " + cl.Actions, ctx.order, nameof(ButtonClick));
-                                            _logger.InfoOrder("Promocode from data: " + data.promocode + ", promocode from windows: " + cl?.Promocode, ctx.order, nameof(ButtonClick));
-                                            response = cl?.response ?? response;
-                                            data.promocode = string.IsNullOrEmpty(cl?.Promocode) ? data.promocode : cl.Promocode;
-                                            if (cl.Actions == Actions.Change)
+                                            var window = new UserWindow(ref info, ref response, ctx.order.ResultSum, API, ctx.order.Waiter?.Name ?? ctx.order.Cashier?.Name, ctx.order, ctx.viewManager, Properties.Settings.Default.BlockWithdraw);
+                                            window.ShowDialog();
+                                            _logger.InfoOrder("Action is " + window.Actions, ctx.order, nameof(ButtonClick));
+                                            _logger.InfoOrder("Promocode from data: " + data.promocode + ", promocode from windows: " + window.Promocode, ctx.order, nameof(ButtonClick));
+                                            response = window.response ?? response;
+                                            data.promocode = string.IsNullOrEmpty(window.Promocode) ? data.promocode : window.Promocode;
+                                            if (window.Actions == Actions.Change)
                                             {
                                                 if (info.registration_confirmation_required)
                                                 {
                                                     Helper.VerifySms(Properties.Ui.ConfirmSms, ctx.viewManager, info.phone, true);
                                                 }
 
-                                                var response1 = API.send(cl.Data, false) as BaseResponse;
+                                                var resp = API.send(window.Data, false) as BaseResponse;
 
-                                                if (response1.success)
+                                                if (resp.success)
                                                 {
                                                     info = API.BuyerInfo(info.phone);
                                                 }
-                                                flag = true;
+                                                repeat = true;
                                             }
-                                            if (cl.Actions == Actions.Close)
+                                            if (window.Actions == Actions.Close)
                                             {
                                                 throw new PaymentActionCancelledException();
                                             }
 
 
-                                            if (cl.Actions == Actions.Clear)
+                                            if (window.Actions == Actions.Clear)
                                             {
                                                 if (info != null)
                                                 {
@@ -1615,15 +1610,15 @@ namespace Resto.Front.Api.RalvoRio
                                                 Storage.RemoveData(ctx.order.Id);
                                                 data = null;
                                                 info = null;
-                                                flag = false;
-                                                PluginContext.Operations.AddNotificationMessage(Resto.Front.Api.RalvoRio.Properties.Ui.ClientUnboundSelectPaymentAgain, "DrabeTor", TimeSpan.FromSeconds(5));
-                                                throw new PaymentActionFailedException(Resto.Front.Api.RalvoRio.Properties.Ui.ClientUnboundSelectPaymentAgain, false);
+                                                repeat = false;
+                                                PluginContext.Operations.AddNotificationMessage(Ui.ClientUnboundSelectPaymentAgain, "DrabeTor", TimeSpan.FromSeconds(5));
+                                                throw new PaymentActionFailedException(Ui.ClientUnboundSelectPaymentAgain, false);
 
                                             }
 
 
 
-                                            if (cl.Actions == Actions.Accrue)
+                                            if (window.Actions == Actions.Accrue)
                                             {
                                                 if (info != null)
                                                 {
@@ -1631,10 +1626,10 @@ namespace Resto.Front.Api.RalvoRio
                                                 }
 
                                                 data.write = 0;
-                                                data.discount = cl != null ? cl.response.total_discount_drabetor : 0;
-                                                data.promocode = cl?.Promocode ?? data.promocode;
+                                                data.discount = window.response.total_discount_drabetor;
+                                                data.promocode = window.Promocode ?? data.promocode;
                                                 _logger.InfoOrder("Got discount " + data.discount, ctx.order, nameof(ButtonClick));
-                                                flag = false;
+                                                repeat = false;
                                                 Helper.SetType(Discount, ctx.order.Id, data?.discount ?? 0,
                                                     data?.discount ?? 0,
                                                     data?.discount ?? 0,
@@ -1643,7 +1638,7 @@ namespace Resto.Front.Api.RalvoRio
                                                 throw new PaymentActionCancelledException();
                                             }
 
-                                            if (cl.Actions == Actions.WriteOff)
+                                            if (window.Actions == Actions.WriteOff)
                                             {
 
                                                 data.write = response.write_off_available;
@@ -1654,7 +1649,7 @@ namespace Resto.Front.Api.RalvoRio
                                                         .AddNotificationMessage(string.Format(Properties.Ui.BalanceWriteOffNotification, response.balance, response.write_off_available, response.card_payment_available),
                                                                      "DrabeTor",
                                                                     TimeSpan.FromSeconds(Properties.Settings.Default.NotifyTime));
-                                                flag = false;
+                                                repeat = false;
                                             }
                                         }
                                         catch (PaymentActionCancelledException e)
@@ -1680,11 +1675,11 @@ namespace Resto.Front.Api.RalvoRio
                                 }
                                 else
                                 {
-                                    PluginContext.Operations.AddErrorMessage(response?.error_description ?? Resto.Front.Api.RalvoRio.Properties.Ui.BuyerNotFound, "DrabeTor", TimeSpan.FromSeconds(5));
+                                    PluginContext.Operations.AddErrorMessage(response?.error_description ?? Ui.BuyerNotFound, "DrabeTor", TimeSpan.FromSeconds(5));
                                     break;
                                 }
                             }
-                            while (flag);
+                            while (repeat);
 
                         }
                         catch (PaymentActionCancelledException) { }
@@ -1713,7 +1708,7 @@ namespace Resto.Front.Api.RalvoRio
                                     legal_name = legal_name
                                 }, true);
                             }
-                            ToogleUserPoints(Storage.GetData(ctx.order.Id));
+                            ToggleUserPoints(Storage.GetData(ctx.order.Id));
                         }
                         else
                         {
@@ -1783,12 +1778,12 @@ namespace Resto.Front.Api.RalvoRio
 
                     var amount = order.ResultSum;
 
-                    var d1 = order
+                    var applied_discount = order
                        .AppliedDiscounts
                        .FirstOrDefault(x => x.Discount.DiscountType.Id == Discount?.Id);
 
-                    var cheqItems = Helper.GetCheque(order, data.legal_name, d1);
-                    _logger.InfoOrder("GetCheque " + Newtonsoft.Json.JsonConvert.SerializeObject(cheqItems), order, nameof(SendCheque));
+                    var cheque = Helper.GetCheque(order, data.legal_name, applied_discount);
+                    _logger.InfoOrder("GetCheque " + Newtonsoft.Json.JsonConvert.SerializeObject(cheque), order, nameof(SendCheque));
                     var request = new PurchaseRequest
                     {
                         cashier_name = order.Cashier?.Name ?? order.Waiter?.Name,
@@ -1812,13 +1807,11 @@ namespace Resto.Front.Api.RalvoRio
                     }
                     var premiumPaymentItem = order.Payments.FirstOrDefault(a => a.Type.Id == Discount?.Id);
 
-                    var d = premiumPaymentItem != null
+                    amount = premiumPaymentItem != null
                         ? premiumPaymentItem.Sum
                         : (order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == Discount?.Id)
                          ?? order.PaymentDiscounts.FirstOrDefault(x => x.Discount.DiscountType.Id == Discount?.Id))?
                         .DiscountSum ?? 0;
-
-                    amount = d;
                     _logger.InfoOrder(
                         $"DiscountTypeSum: {amount} Order result sum {order.ResultSum} Order full sum {order.FullSum} items discount sum {request.items.Sum(a => a.discount)}",
                         order, nameof(SendCheque));
@@ -1833,28 +1826,28 @@ namespace Resto.Front.Api.RalvoRio
 
                     decimal items_sum = 0;
                     var items = new BindingList<PurchaseRequestItem>();
-                    foreach (var item in cheqItems)
+                    foreach (var item in cheque)
                     {
                         items_sum += item.amount;
-                        var myrq = new PurchaseRequestItem
+                        var purchase_item = new PurchaseRequestItem
                         {
                             amount = item.amount,
                             cost = 0,
                             quantity = item.quantity,
                             discount = item.discount,
                         };
-                        myrq.type = item.isService ? "service" : "other";
-                        myrq.name = item.product;
+                        purchase_item.type = item.isService ? "service" : "other";
+                        purchase_item.name = item.product;
 
-                        myrq.groups = item.groups;
-                        myrq.tags = item.tags?.ToList();
-                        myrq.external_item_id = item.external_item_id;
-                        if (myrq.discount < 0)
+                        purchase_item.groups = item.groups;
+                        purchase_item.tags = item.tags?.ToList();
+                        purchase_item.external_item_id = item.external_item_id;
+                        if (purchase_item.discount < 0)
                         {
-                            myrq.amount -= myrq.discount;
-                            myrq.discount = 0;
+                            purchase_item.amount -= purchase_item.discount;
+                            purchase_item.discount = 0;
                         }
-                        items.Add(myrq);
+                        items.Add(purchase_item);
                     }
 
                     request.items = items;
@@ -1885,8 +1878,8 @@ namespace Resto.Front.Api.RalvoRio
                         "DrabeTor",
                                        TimeSpan.FromSeconds(Settings.Default.NotifyTime));
 
-                    var node1 = Helper.GetDoc(response.print_on_check);
-                    return new ShortenedChequeExtensions() { AfterCheque = node1 };
+                    var doc = Helper.GetDoc(response.print_on_check);
+                    return new ShortenedChequeExtensions() { AfterCheque = doc };
                 }
                 catch (Exception e)
                 {
@@ -1990,28 +1983,28 @@ namespace Resto.Front.Api.RalvoRio
                 ClearDiscount(ctx.operationService, ctx.order);
 
                 _logger.InfoOrder("PrepareWriteOff", ctx.order, nameof(NavigateToPaymentScreen));
-                var wrr = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(ctx.order.Id), data.response, data.write_off, data, data.legal_name, data.promocode);
+                var write_off_request = Helper.PrepareWriteOffRequest(PluginContext.Operations.GetOrderById(ctx.order.Id), data.response, data.write_off, data, data.legal_name, data.promocode);
 
-                wrr.promocode = data.promocode ?? data.response?.promocode;
+                write_off_request.promocode = data.promocode ?? data.response?.promocode;
                  
-                var data_from_wfsmb = API.send(wrr, true) as WriteOffRequestResponse;
+                var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
 
 
-                if (data_from_wfsmb?.success == true)
+                if (write_off?.success == true)
                 {
                     _logger.InfoOrder("Current sum is " + data.write, ctx.order, nameof(NavigateToPaymentScreen));
-                    _logger.InfoOrder("write_off_available " + data_from_wfsmb.write_off_available, ctx.order, nameof(NavigateToPaymentScreen));
+                    _logger.InfoOrder("write_off_available " + write_off.write_off_available, ctx.order, nameof(NavigateToPaymentScreen));
                     data.discount =
-                        data_from_wfsmb.total_discount_drabetor;
+                        write_off.total_discount_drabetor;
                     if ((data.write > 0) && !data.fixed_write_off_value)
                     {
-                        data.write = data_from_wfsmb.write_off_available;
+                        data.write = write_off.write_off_available;
                     }
                     data.revision = ctx.order.Revision;
-                    data.write_off = data_from_wfsmb;
+                    data.write_off = write_off;
                 }
 
-                data.write_off = data_from_wfsmb;
+                data.write_off = write_off;
                 _logger.InfoOrder(JsonConvert.SerializeObject(data), ctx.order, nameof(NavigateToPaymentScreen));
                 Helper.SetType(Main, ctx.order.Id, data.write, 0, data.write, ctx.operationService, 3);
                 Helper.SetType(Discount, ctx.order.Id, data.discount,
@@ -2034,7 +2027,6 @@ namespace Resto.Front.Api.RalvoRio
 
         public ChequeExtensions BillChequePrinting(Guid orderId)
         {
-            XElement end;
             try
             {
                 _logger.InfoOrder("BillChequePrint", orderId, nameof(BillChequePrinting));
@@ -2050,9 +2042,7 @@ namespace Resto.Front.Api.RalvoRio
 
                 if (data == null || data.response == null)
                 {
-                    string arbus_iikowaiter_checkinscannedvalue = null;
-
-                    arbus_iikowaiter_checkinscannedvalue = GetExternalData(order.Id, "arbus.iikowaiter.checkinscannedvalue");
+                    string arbus_iikowaiter_checkinscannedvalue = GetExternalData(order.Id, "arbus.iikowaiter.checkinscannedvalue");
                     if (Properties.Settings.Default.process_order_comments && arbus_iikowaiter_checkinscannedvalue == null)
                     {
                         if (last?.Comment != null && last.Comment.Deleted == false)
@@ -2093,15 +2083,15 @@ namespace Resto.Front.Api.RalvoRio
                                 data.response = info;
                                 data.identifier = arbus_iikowaiter_checkinscannedvalue;
                             }
-                            ToogleUserPoints(data);
+                            ToggleUserPoints(data);
                         }
                     }
                 }
 
                 if (data?.response != null)
                 {
-                    var wrr = Helper.PrepareWriteOffRequest(order, data.response, data.write_off, data, null, null);
-                    var write_off = API.send(wrr, true) as WriteOffRequestResponse;
+                    var write_off_request = Helper.PrepareWriteOffRequest(order, data.response, data.write_off, data, null, null);
+                    var write_off = API.send(write_off_request, true) as WriteOffRequestResponse;
                     if (write_off?.success == true)
                     {
                         data.write_off = write_off;
@@ -2112,8 +2102,8 @@ namespace Resto.Front.Api.RalvoRio
                         if (!string.IsNullOrEmpty(write_off.print_on_precheck))
                         {
                             _logger.InfoOrder("Printing: " + write_off.print_on_precheck, order, nameof(BillChequePrinting));
-                            var node2 = Helper.GetDoc(write_off.print_on_precheck);
-                            return new ChequeExtensions() { AfterFooter = node2 };
+                            var doc = Helper.GetDoc(write_off.print_on_precheck);
+                            return new ChequeExtensions() { AfterFooter = doc };
                         }
                     }
                 }
@@ -2126,8 +2116,7 @@ namespace Resto.Front.Api.RalvoRio
             {
                 Storage.Save(orderId, true);
             }
-            end = Helper.GetDoc(Settings.Default.PrechequeText);
-            return new ChequeExtensions() { AfterFooter = end };
+            return new ChequeExtensions() { AfterFooter = Helper.GetDoc(Settings.Default.PrechequeText) };
         }
 
         public static string GetExternalData(Guid orderId, string key)
@@ -2147,17 +2136,17 @@ namespace Resto.Front.Api.RalvoRio
                     foreach (var order in ctx.Item2)
                     {
                         _logger.Info("Split to " + order, nameof(OrderSplit));
-                        var o = PluginContext.Operations.GetOrderById(order);
+                        var split_order = PluginContext.Operations.GetOrderById(order);
 
-                        var legal_name1 = GetLegalName(order);
+                        var legal_name = GetLegalName(order);
                         decimal sum = 0;
                         if (data.write > 0)
                         {
-                            var cheqs = Helper.GetCheque(o, legal_name1, null);
-                            foreach (var c in cheqs)
+                            var cheque = Helper.GetCheque(split_order, legal_name, null);
+                            foreach (var item in cheque)
                             {
-                                _logger.Info("Find writeOffSum for " + c.external_item_id, nameof(OrderSplit));
-                                var writeOffSum = data.write_off.items.FirstOrDefault(x => x.external_item_id == c.external_item_id && x.amount == c.amount)?.write_off_available ?? 0;
+                                _logger.Info("Find writeOffSum for " + item.external_item_id, nameof(OrderSplit));
+                                var writeOffSum = data.write_off.items.FirstOrDefault(x => x.external_item_id == item.external_item_id && x.amount == item.amount)?.write_off_available ?? 0;
                                 _logger.Info("Sum is find " + writeOffSum, nameof(OrderSplit));
 
                                 sum += writeOffSum;
@@ -2172,7 +2161,7 @@ namespace Resto.Front.Api.RalvoRio
                             purchase = data.purchase,
                             write = sum,
                             write_off = data.write_off,
-                            legal_name = legal_name1,
+                            legal_name = legal_name,
                             fixed_write_off_value = true
                         }, true);
                         Storage.Save(order, true);
@@ -2194,7 +2183,7 @@ namespace Resto.Front.Api.RalvoRio
         }
 
 
-        public static void ToogleUserPoints(StorageItem data = null)
+        public static void ToggleUserPoints(StorageItem data = null)
 
         {
             try
@@ -2225,7 +2214,7 @@ namespace Resto.Front.Api.RalvoRio
             }
             catch (Exception e)
             {
-                _logger.Error("Error toggling user points", e, nameof(ToogleUserPoints));
+                _logger.Error("Error toggling user points", e, nameof(ToggleUserPoints));
             }
         }
 

@@ -173,8 +173,7 @@ public partial class RegisterWindow : Window
             if (sender is TextBox textbox && !textbox.IsReadOnly)
             {
                 Topmost = false;
-                var kwn = vm.ShowKeyboard(Ui.EnterValue, "", true);
-                textbox.Text = kwn;
+                textbox.Text = vm.ShowKeyboard(Ui.EnterValue, "", true);
                 Topmost = true;
             }
         });

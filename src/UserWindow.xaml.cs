@@ -106,12 +106,9 @@ namespace Resto.Front.Api.RalvoRio
                 window.ShowDialog();
                 if (window.Actions == Actions.Save)
                 {
-                    var data = window.ChangeData;
-                    Data = data;
+                    Data = window.ChangeData;
                     this.Close();
-
-                };
-                return;
+                }
             });
             
         }

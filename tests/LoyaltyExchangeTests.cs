@@ -10,7 +10,7 @@ public class LoyaltyExchangeTests : Harness
     [Fact]
     public void LoyaltySettingsTellWhatTheGuestCanBeFoundBy()
     {
-        var answer = Exchange("LoyaltySettting", new { });
+        var answer = Exchange("LoyaltySettings", new { });
         Assert.True((bool)answer["phone"]);
         Assert.Equal("DrabeTor", (string)answer["loyalty_name"]);
     }

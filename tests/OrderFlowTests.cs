@@ -57,7 +57,7 @@ public class OrderFlowTests : Harness
         Assert.Equal(1, Data(order.Id).tries);
 
         Settings.Default.ApiPath = $"localhost:{port}/api";
-        Call("callback", (object)null);
+        Call("send_unprocessed", (object)null);
         Assert.True(Data(order.Id).processed);
         Assert.Equal(317.5m, Balance(Anna));
         Assert.Contains(Host.Messages, m => m.Contains("17.5"));
@@ -125,7 +125,7 @@ public class OrderFlowTests : Harness
         Call("OrderStorning", ((IOrder)order, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter));
         Call("OrderStorning", ((IOrder)order, Guid.Empty, (Resto.Front.Api.Data.Security.IUser)Waiter));
         // A storned order whose purchase never went out is not sent by the offline resend.
-        Call("callback", (object)null);
+        Call("send_unprocessed", (object)null);
 
         Assert.Equal(300m, Balance(Anna));
         Assert.Single(Sent("purchase-cancel"));
