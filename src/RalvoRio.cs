@@ -43,7 +43,6 @@ namespace Resto.Front.Api.RalvoRio
     using Resto.Front.Api.Data.View;
     using Resto.Front.Api.Data.Organization.Sections;
     using Resto.Front.Api.OperationContexts;
-    using Resto.Front.Api.RalvoRio.Helpers;
     using Properties;
 
     /// <summary>
@@ -1951,11 +1950,11 @@ namespace Resto.Front.Api.RalvoRio
                 else
                 {
 
-                    var existOrderPayments = ctx.order.Payments.FirstOrDefault(x => x.Type.Id == Main.Id);
-                    if (existOrderPayments != null && !data.fixed_write_off_value)
+                    var existPayment = ctx.order.Payments.FirstOrDefault(x => x.Type.Id == Main.Id);
+                    if (existPayment != null && !data.fixed_write_off_value)
                     {
 
-                        data.write = existOrderPayments.Sum;
+                        data.write = existPayment.Sum;
                     }
                 }
 

@@ -197,7 +197,6 @@ namespace Resto.Front.Api.RalvoRio
                 {
                     PluginContext.Log.Error($"{exc}");
                 }
-                return;
             });
         }
 
